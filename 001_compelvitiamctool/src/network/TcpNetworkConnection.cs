@@ -1,0 +1,446 @@
+using com.pelvitia.mc.tool.common;
+using com.pelvitia.mc.tool.core;
+using System;
+using System.Text;
+
+namespace com.pelvitia.mc.tool.network
+{
+	public class TcpNetworkConnection
+	{
+		/// <summary> 1970年1月1日0時0分0秒 </summary>
+		private static DateTime Jan1st1970 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+		private CheckData checkData;
+
+		public TcpNetworkConnection()
+		{
+
+		}
+
+		/// <summary>
+		/// CURRENT時間取得
+		/// </summary>
+		private static ulong CurrentTimeMillis()
+		{
+			return (ulong)(DateTime.UtcNow - Jan1st1970).TotalMilliseconds;
+		}
+
+		/// <summary>
+		/// STUNメッセージ作成
+		/// </summary>
+		private byte[] GenerateMessageForTcp()
+		{
+			// 28 bytes: a 20-byte STUN header plus one 8-byte attribute. Callers fill bytes 24 to
+			// 27, the attribute value, before sending.
+			byte[] buffer = new byte[28];
+
+			ulong time = CurrentTimeMillis();
+			// A new Random is created on every call. The eight time bytes plus these four random
+			// bytes make up the 12-byte transaction ID at offsets 8 to 19.
+			var rnd = new Random();
+			int randomN = rnd.Next();
+
+			buffer[0] = 0x00; // Message Type
+			buffer[1] = 0x01; // Message Type
+			buffer[2] = 0x00; // Length
+			buffer[3] = 0x08; // Length
+			buffer[4] = 0x21; // Magic Cookie
+			buffer[5] = 0x12; // Magic Cookie
+			buffer[6] = 0xa4; // Magic Cookie
+			buffer[7] = 0x42; // Magic Cookie
+			buffer[8] = (byte)((0xFF00000000000000L & time) >> 60); // Transaction ID
+			buffer[9] = (byte)((0xFF000000000000L & time) >> 52); // Transaction ID
+			buffer[10] = (byte)((0xFF0000000000L & time) >> 44); // Transaction ID
+			buffer[11] = (byte)((0xFF00000000L & time) >> 34); // Transaction ID
+			buffer[12] = (byte)((0xFF000000L & time) >> 24); // Transaction ID
+			buffer[13] = (byte)((0xFF0000L & time) >> 16); // Transaction ID
+			buffer[14] = (byte)((0xFF00L & time) >> 8); // Transaction ID
+			buffer[15] = (byte)(0xFFL & time); // Transaction ID
+			buffer[16] = (byte)((0xFF000000L & randomN) >> 24); // Transaction ID
+			buffer[17] = (byte)((0xFF0000L & randomN) >> 16); // Transaction ID
+			buffer[18] = (byte)((0xFF00L & randomN) >> 8); // Transaction ID
+			buffer[19] = (byte)(0xFFL & randomN); // Transaction ID
+			// Attribute type 0x0003 with length 4 is the STUN CHANGE-REQUEST attribute. Its flags
+			// sit in byte 27: 0x04 means change IP and 0x02 means change port.
+			buffer[20] = 0x00; // Attribute Type
+			buffer[21] = 0x03; // Attribute Type
+			buffer[22] = 0x00; // Length
+			buffer[23] = 0x04; // Length
+
+			return buffer;
+		}
+
+		/// <summary>
+		/// NetworkConnection Firewall check
+		/// </summary>
+		public NetworkConnectionCheckResponse NetworkConnectionFirewallCheck(CheckData checkData, int localPortA)
+		{
+			LogManager.Log("Tcp NetworkConnectionFirewallCheck() IN");
+
+			this.checkData = checkData;
+			NetworkConnectionCheckResponse NetworkConnectionCheckRes = new NetworkConnectionCheckResponse();
+			//NATType
+			//0:不明 1:Firewall
+			//10:EI 11:ADM 12:APM
+			//13:ADF 14:APF 15:Server1受信不可
+			//16:Server2受信不可 17:予備 18:予備
+			//19:予備 20:予備 21:予備
+			NetworkConnectionCheckRes.ResultCode = 0;
+			NetworkConnectionCheckRes.NATType = 0;
+
+			var WANAddress = string.Empty;
+			int WANPort = -1;
+
+			string serverHostName = "stun.service.example";
+			int port = 3478;
+			int localPort = localPortA;
+
+			TcpConnectionManager connectionManager = new TcpConnectionManager();
+			byte[] responseData = null;
+
+			try
+			{
+				//①Server1へ転送要求(送信元ポートを変えて送る)	Server1受信(IP&Port)
+				byte[] message = GenerateMessageForTcp();
+				// Flags are cleared, so the same server replies over the same connection.
+				message[24] = 0x00; // Attribute Type
+				message[25] = 0x00; // Attribute Type
+				message[26] = 0x00; // Length
+				message[27] = 0x00; // Length
+
+				LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:off, LocalPortA");
+				// serverInfo1へ送信してserverInfo1から返ってくる
+				responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000);
+
+				if (responseData != null)
+				{
+					LogManager.Log("SendAndReceive packet received");
+					// The reply must be exactly 68 bytes, because the fixed offsets below read up
+					// to index 67. Any other length leaves NATType at 0.
+					if (responseData.Length == 68)
+					{
+						bool isTransactionIDGetReceive = true;
+						for (int i = 8; i < 20; i++)
+						{
+							if (message[i] != responseData[i])
+							{
+								isTransactionIDGetReceive = false;
+								break;
+							}
+						}
+						// A transaction ID mismatch only sets ResultCode, and parsing continues.
+						if (!isTransactionIDGetReceive)
+						{
+							LogManager.Log("TransactionID invalid.");
+							NetworkConnectionCheckRes.ResultCode = 27;
+						}
+
+						// The big-endian wire port is swapped into the low bytes for BitConverter
+						// on a little-endian host. Example: 0x0D 0x96 gives 3478.
+						byte[] portData = new byte[4];
+
+						portData[1] = responseData[50];
+						portData[0] = responseData[51];
+
+						this.checkData.ChangePort = BitConverter.ToInt32(portData, 0);
+
+						byte[] ipData = new byte[4];
+
+						ipData[0] = responseData[52];
+						ipData[1] = responseData[53];
+						ipData[2] = responseData[54];
+						ipData[3] = responseData[55];
+
+						this.checkData.ChangeIP = ipData[0].ToString() + "." + ipData[1].ToString() + "." + ipData[2].ToString() + "." + ipData[3].ToString();
+
+						byte[] xorPortData = new byte[4];
+						// The compound ^= also overwrites responseData. The port bytes are XORed
+						// with cookie bytes 4 and 5, and the IP bytes with bytes 4 to 7.
+						xorPortData[1] = responseData[62] ^= message[4];
+						xorPortData[0] = responseData[63] ^= message[5];
+
+						WANPort = BitConverter.ToInt32(xorPortData, 0);
+
+						byte[] xorIpData = new byte[4];
+
+						xorIpData[0] = responseData[64] ^= message[4];
+						xorIpData[1] = responseData[65] ^= message[5];
+						xorIpData[2] = responseData[66] ^= message[6];
+						xorIpData[3] = responseData[67] ^= message[7];
+
+						WANAddress = xorIpData[0].ToString() + "." + xorIpData[1].ToString() + "." + xorIpData[2].ToString() + "." + xorIpData[3].ToString();
+
+						// The mapping equals the local address and port, so no translation is
+						// seen. This is recorded as type 1.
+						if (WANAddress == this.checkData.NetworkIP && WANPort == localPort)
+						{
+							NetworkConnectionCheckRes.NATType = 1;
+						}
+					}
+					else
+					{
+						LogManager.Log("Receive data invalid.");
+						NetworkConnectionCheckRes.ResultCode = 27;
+					}
+
+				}
+				else
+				{
+					LogManager.Log("SendAndReceive packet not received");
+					// No reply from Server1 gives type 15. NetworkConnectionCheck passes this
+					// through without probing.
+					NetworkConnectionCheckRes.NATType = 15;
+				}
+			}
+			catch (Exception e)
+			{
+				LogManager.Log("firewall check error");
+				LogManager.Log(e.ToString());
+				NetworkConnectionCheckRes.ResultCode = 27;
+			}
+
+			// Stored even on failure. WANIP stays empty and WANPort stays -1 when nothing was
+			// parsed.
+			this.checkData.NATType = NetworkConnectionCheckRes.NATType;
+			this.checkData.WANIP = WANAddress;
+			this.checkData.WANPort = WANPort;
+
+			LogManager.Log("ResuletCode:" + NetworkConnectionCheckRes.ResultCode);
+			LogManager.Log("NATType:" + NetworkConnectionCheckRes.NATType);
+			LogManager.Log("Tcp NetworkConnectionFirewallCheck() OUT");
+
+			return NetworkConnectionCheckRes;
+		}
+
+		/// <summary>
+		/// NetworkConnection check
+		/// </summary>
+		public NetworkConnectionCheckResponse NetworkConnectionCheck(CheckData checkData, int localPortA, int localPortB)
+		{
+			LogManager.Log("Tcp NetworkConnectionCheck() IN");
+
+			this.checkData = checkData;
+			NetworkConnectionCheckResponse NetworkConnectionCheckRes = new NetworkConnectionCheckResponse();
+			//NATType
+			//0:不明 1:Firewall
+			//10:EI 11:ADM 12:APM
+			//13:ADF 14:APF 15:Server1受信不可
+			//16:Server2受信不可
+			//17:PortForward失敗	18:SComp送信不可
+			//19:SComp受信不可 20:SComp不整合
+			//21:Port受信不可	22:PortForward送信不可
+			NetworkConnectionCheckRes.ResultCode = 0;
+
+			// Types 1 and 15 are final and are returned unchanged.
+			if (this.checkData.NATType == 1 || this.checkData.NATType == 15)
+			{
+				NetworkConnectionCheckRes.NATType = this.checkData.NATType;
+				return NetworkConnectionCheckRes;
+			}
+
+			string serverHostName = "stun.service.example";
+			int port = 3478;
+			int localPort = localPortA;
+
+			TcpConnectionManager connectionManager = new TcpConnectionManager();
+			byte[] responseData = null;
+
+			try
+			{
+				//②	Server1へ転送要求(送信元ポートを変えて送る)	Server1受信(IP&Port)
+				byte[] message = GenerateMessageForTcp();
+				message[24] = 0x00; // Attribute Type
+				message[25] = 0x00; // Attribute Type
+				message[26] = 0x00; // Length
+				// 0x06 asks for a reply from a different IP and port. The reply is awaited on a
+				// separate connection, and any answer gives type 10.
+				message[27] = 0x06; // Length
+
+				LogManager.Log("SendAndReceive start Sever1, ChangeIP:on, ChangePort:on, LocalPortA");
+				responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000, 1000);
+
+				if (responseData != null)
+				{
+					LogManager.Log("SendAndReceive packet received");
+					NetworkConnectionCheckRes.NATType = 10;
+				}
+				else
+				{
+					LogManager.Log("SendAndReceive packet not received");
+
+					//ポート指定方法のみ 11:ADM 
+					message = GenerateMessageForTcp();
+					message[24] = 0x00; // Attribute Type
+					message[25] = 0x00; // Attribute Type
+					message[26] = 0x00; // Length
+					// Changing only the port still reaches this host, which gives type 11.
+					message[27] = 0x02; // Length
+
+					LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:on, LocalPortA");
+					responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000, 1000);
+
+					if (responseData != null)
+					{
+						LogManager.Log("SendAndReceive packet received");
+						NetworkConnectionCheckRes.NATType = 11;
+					}
+					else
+					{
+						LogManager.Log("SendAndReceive packet not received");
+
+						//指定なし。 12:APM
+						message = GenerateMessageForTcp();
+						message[24] = 0x00; // Attribute Type
+						message[25] = 0x00; // Attribute Type
+						message[26] = 0x00; // Length
+						message[27] = 0x00; // Length
+
+						// The alternate server comes from the first reply of the firewall check.
+						serverHostName = this.checkData.ChangeIP;
+						port = this.checkData.ChangePort;
+
+						LogManager.Log("SendAndReceive start Sever2, ChangeIP:off, ChangePort:off, LocalPortA");
+						//change serverInfo2へ送信してchange serverInfo2から返ってくる
+						responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000);
+
+						if (responseData != null)
+						{
+							LogManager.Log("SendAndReceive packet received");
+
+							byte[] xorPortData = new byte[4];
+							xorPortData[1] = responseData[62] ^= message[4];
+							xorPortData[0] = responseData[63] ^= message[5];
+
+							int serverPort = BitConverter.ToInt32(xorPortData, 0);
+
+							byte[] xorIpData = new byte[4];
+
+							xorIpData[0] = responseData[64] ^= message[4];
+							xorIpData[1] = responseData[65] ^= message[5];
+							xorIpData[2] = responseData[66] ^= message[6];
+							xorIpData[3] = responseData[67] ^= message[7];
+
+							string serverAddress = xorIpData[0].ToString() + "." + xorIpData[1].ToString() + "." + xorIpData[2].ToString() + "." + xorIpData[3].ToString();
+
+							// The same mapping toward Server2 gives type 12. Otherwise the
+							// port-forward test follows.
+							if (this.checkData.WANIP == serverAddress
+								&& this.checkData.WANPort == serverPort)
+							{
+								NetworkConnectionCheckRes.NATType = 12;
+							}
+							else
+							{
+								//④	Server2受信
+								StringBuilder fileArguments = new StringBuilder();
+								fileArguments.AppendFormat("dum add {0} UDP ", localPortB);
+								fileArguments.AppendFormat("{0}", this.checkData.NetworkIP);
+								fileArguments.AppendFormat(" {0}", "MyCloud");
+								LogManager.Log(fileArguments.ToString());
+
+								int result = 1;
+								FileManager fileManager = new FileManager();
+								// A nonzero exit code from the helper counts as a failed forward,
+								// which is type 17.
+								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
+
+								if (result != 0)
+								{
+									LogManager.Log("Error on port-forwarding");
+									NetworkConnectionCheckRes.NATType = 17;
+								}
+								else
+								{
+									LogManager.Log("Success on port-forwarding");
+									message = GenerateMessageForTcp();
+									message[24] = 0x00; // Attribute Type
+									message[25] = 0x00; // Attribute Type
+									message[26] = 0x00; // Length
+									message[27] = 0x00; // Length
+
+									serverHostName = "stun.service.example";
+									port = 3478;
+									// The remaining probes use localPortB, the forwarded port.
+									localPort = localPortB;
+
+									LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:off, LocalPortB");
+									responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000);
+
+									if (responseData != null)
+									{
+										LogManager.Log("SendAndReceive packet received");
+										//⑤b	Server1へ転送要求(送信元ポートを変えて送る)	Server1受信(IP&Port)
+
+										message = GenerateMessageForTcp();
+										message[24] = 0x00; // Attribute Type
+										message[25] = 0x00; // Attribute Type
+										message[26] = 0x00; // Length
+										message[27] = 0x06; // Length
+
+										LogManager.Log("SendAndReceive start Sever1, ChangeIP:on, ChangePort:on, LocalPortB");
+										responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000, 1000);
+
+										if (responseData != null)
+										{
+											LogManager.Log("SendAndReceive packet received");
+											// A reply from a changed IP and port gives type 14,
+											// and no reply gives type 13.
+											NetworkConnectionCheckRes.NATType = 14;
+										}
+										else
+										{
+											LogManager.Log("SendAndReceive packet not received");
+											NetworkConnectionCheckRes.NATType = 13;
+										}
+									}
+									else
+									{
+										LogManager.Log("SendAndReceive packet not received");
+										NetworkConnectionCheckRes.NATType = 17;
+									}
+								}
+								//Port Forward 情報登録解除
+								result = 1;
+								fileArguments.Clear();
+								fileArguments.AppendFormat("dum remove {0} UDP {1}", localPortB, "MyCloud");
+								LogManager.Log(fileArguments.ToString());
+								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
+
+								if (result != 0)
+								{
+									LogManager.Log("Error on port-forwarding removing");
+									LogManager.Log(result.ToString());//エラー時もNATType変更はしない
+								}
+								else
+								{
+									LogManager.Log("Succeed port-forwarding removing");
+								}
+							}
+						}
+						else
+						{
+							LogManager.Log("SendAndReceive packet not received");
+							NetworkConnectionCheckRes.NATType = 16;
+						}
+					}
+				}
+			}
+			catch (Exception e)
+			{
+				LogManager.Log("Tcp NetworkConnectionCheck check error");
+				LogManager.Log(e.ToString());
+				// NATType keeps the last value set before the exception.
+				NetworkConnectionCheckRes.ResultCode = 27;
+			}
+
+			this.checkData.NATType = NetworkConnectionCheckRes.NATType;
+
+			LogManager.Log("ResuletCode:" + NetworkConnectionCheckRes.ResultCode);
+			LogManager.Log("NATType:" + NetworkConnectionCheckRes.NATType);
+			LogManager.Log("Tcp NetworkConnectionCheck() OUT");
+
+			return NetworkConnectionCheckRes;
+		}
+
+	}
+}
