@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using com.pelvitia.mc.tool.core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LibraryTests
+{
+    /// <summary>Runs each test in a fresh working folder, as the library reads and writes there.</summary>
+    public abstract class InWorkFolder : IDisposable
+    {
+        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "nwcheck-" + Guid.NewGuid().ToString("N"));
+        private readonly string previous = Directory.GetCurrentDirectory();
+        protected static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        protected InWorkFolder()
+        {
+            Directory.CreateDirectory(Dir);
+            Directory.SetCurrentDirectory(Dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(previous);
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    public class TcpConnectionCheckTests
+    {
+        [Fact]
+        public void CheckConnectTellsAnOpenPortFromAClosedOne()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            try
+            {
+                Assert.True(new TcpConnectionCheck().checkConnect("127.0.0.1", port));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+            Assert.False(new TcpConnectionCheck().checkConnect("127.0.0.1", port));
+        }
+    }
+
+    public class FileManagerTests : InWorkFolder
+    {
+        [Fact]
+        public void GetMessageXmlReadsTheShippedTableAndGivesNullWithoutIt()
+        {
+            Assert.Null(new FileManager().GetMessageXml());
+
+            File.Copy(Path.Combine(BinDir, "Message.xml"), Path.Combine(Dir, "Message.xml"));
+            MessageData data = new FileManager().GetMessageXml();
+
+            Assert.NotNull(data);
+            Assert.Equal(18, data.MessageSettings.Count);
+            Assert.Contains(data.MessageSettings, m => m.Key == 2 && m.NATType == "FULL" && m.Message.Length > 0);
+        }
+    }
+
+    public class LogManagerTests : InWorkFolder
+    {
+        [Fact]
+        public void LogWritesOnlyWhenTheLogFileExists()
+        {
+            LogManager.Log("before");
+            Assert.False(File.Exists("SYSANOCheckLog.txt"));
+
+            File.WriteAllText("SYSANOCheckLog.txt", "");
+            LogManager.Log("after");
+            Assert.Contains(" : after", File.ReadAllText("SYSANOCheckLog.txt"));
+        }
+    }
+}
