@@ -524,7 +524,7 @@ namespace NATTypeCheckTool
                 string command = UPNP_PORTFORWARD_EXE;
                 // Opens a UPnP forward for port2 before the symmetric probes. Any non-zero exit
                 // code ends the check as SYMMETRIC, and no mapping is removed on that path.
-                string arg = string.Format(@"dum add {0} UDP {0} {0}", port2, local_ipaddr, UPNP_PORTFORWARD_DESCRIPTION);
+                string arg = string.Format(@"dum add {0} UDP {1} {2}", port2, local_ipaddr, UPNP_PORTFORWARD_DESCRIPTION);
                 int error = ExecuteInternalCommand(command, arg);
                 if (error != 0) {
                     Log("Error on port-forwarding");

@@ -40,7 +40,7 @@ namespace NATTypeCheckTool
             {
                 NetworkStream stream = null;
                 MemoryStream ms = null;
-                TcpClient tcp = new TcpClient(send_host, send_port);
+                TcpClient tcp = new TcpClient();
                 // Timeouts double on each retry. With the defaults (100 ms, retryCount 4) the
                 // attempts wait 100, 200, 400 and 800 ms.
                 tcp.Client.SendTimeout = sendTimeout * (1 << i);
@@ -59,6 +59,7 @@ namespace NATTypeCheckTool
                 {
                     // A continue inside the try still runs the finally block, so every attempt
                     // closes its own sockets.
+                    tcp.Client.Bind(new IPEndPoint(IPAddress.Parse(send_host), send_port));
                     if (Connect(tcp, remote_host, remote_port) == false) continue;
                     stream = tcp.GetStream();
 
@@ -130,7 +131,7 @@ namespace NATTypeCheckTool
             {
                 NetworkStream stream = null;
                 MemoryStream ms = null;
-                TcpClient tcp = new TcpClient(send_host, send_port);
+                TcpClient tcp = new TcpClient();
                 tcp.Client.SendTimeout = sendTimeout * (1 << i);
                 tcp.Client.ReceiveTimeout = receiveTimeout * (1 << i);
                 tcp.ExclusiveAddressUse = false;
@@ -143,6 +144,7 @@ namespace NATTypeCheckTool
                 TcpClient accepted = null;
                 try
                 {
+                    tcp.Client.Bind(new IPEndPoint(IPAddress.Parse(send_host), send_port));
                     if (Connect(tcp, remote_host, remote_port) == false) continue;
                     stream = tcp.GetStream();
 

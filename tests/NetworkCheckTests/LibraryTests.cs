@@ -5,30 +5,8 @@ using System.Net.Sockets;
 using com.pelvitia.mc.tool.core;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-namespace LibraryTests
+namespace NetworkCheckTests
 {
-    /// <summary>Runs each test in a fresh working folder, as the library reads and writes there.</summary>
-    public abstract class InWorkFolder : IDisposable
-    {
-        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "nwcheck-" + Guid.NewGuid().ToString("N"));
-        private readonly string previous = Directory.GetCurrentDirectory();
-        protected static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
-
-        protected InWorkFolder()
-        {
-            Directory.CreateDirectory(Dir);
-            Directory.SetCurrentDirectory(Dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.SetCurrentDirectory(previous);
-            Directory.Delete(Dir, true);
-        }
-    }
-
     public class TcpConnectionCheckTests
     {
         [Fact]

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using Xunit;
+
+namespace NetworkCheckTests
+{
+    /// <summary>NATTypeCheckTool (J8), run from the working folder against the check server.</summary>
+    public class NATTypeCheckToolTests : InWorkFolder
+    {
+        private string[] RunTool()
+        {
+            string output;
+            Assert.True(RunProgram("PELVARIX/NATTypeCheckTool.exe", "", out output) == 0, output);
+            return File.ReadAllLines("NATType.txt");
+        }
+
+        [Fact]
+        public void WritesTheNatTypeWithTheAdaptersAddressAndMac()
+        {
+            string mac = BitConverter.ToString(NetworkInterface.GetAllNetworkInterfaces()
+                .Single(n => n.Name == Adapter).GetPhysicalAddress().GetAddressBytes());
+
+            string[] lines = RunTool();
+
+            Assert.Equal(new[] { "AdapterError:NONE", "UDPFirewall:False", "NATType:FULL",
+                                 "IPAddress:" + Address, "MACAddress:" + mac }, lines.Take(5));
+            Assert.StartsWith("TimeStamp:", lines[5]);
+        }
+
+        [Fact]
+        public void FallsBackToTcpWhenUdpIsBlocked()
+        {
+            string[] lines;
+            using (new Blocked("udp dport 3478"))
+            {
+                lines = RunTool();
+            }
+            Assert.Equal("UDPFirewall:True", lines[1]);
+            // TCP は自分のアドレスにバインドするので、サーバーから見えるのも同じアドレスとポート
+            Assert.Equal("NATType:NOTHING", lines[2]);
+        }
+
+        [Fact]
+        public void WritesAdapterNotFoundWhenNoAdapterIsUp()
+        {
+            string[] lines;
+            using (new AdapterDown(Adapter))
+            {
+                lines = RunTool();
+            }
+            Assert.Equal(new[] { "AdapterError:ADAPTER_NOT_FOUND", "UDPFirewall:false", "NATType:UNKNOWN",
+                                 "IPAddress:UNKNOWN", "MACAddress:UNKNOWN" }, lines.Take(5));
+        }
+    }
+}
