@@ -4,7 +4,8 @@
 #   a network namespace with lo and one veth adapter "eth0" holding an IPv4 address (its peer in a
 #   second namespace, nothing beyond), a hosts file mapping every host name the code names to
 #   loopback or that adapter, the check server (stubs/CheckServer, 127.0.0.1 with 127.0.0.2 as its
-#   alternate) and Debian's mosquitto (MQTT broker) inside it.
+#   alternate) and Debian's mosquitto (MQTT broker) inside it; the router stand-in's state file
+#   (stubs/Router) out/stubs/router.state, made once with a new UDN and kept between runs.
 # Usage (as root, after the build): bash stubs/netenv.sh COMMAND [ARGS...]
 # The command runs in the current folder with MONO_IOMAP=all; what was started is stopped by process
 # id and the namespaces are removed at the end. Servers log to out/stubs/*.log.
@@ -47,6 +48,9 @@ HOSTS
 : > "/etc/netns/$NS/resolv.conf"
 
 mkdir -p "$OUT/stubs"
+ROUTER="$OUT/stubs/router.state"
+[ -f "$ROUTER" ] || printf 'udn uuid:%s\nname Home router (stand-in)\nexternal 198.51.100.7\n' \
+    "$(cat /proc/sys/kernel/random/uuid)" > "$ROUTER"
 ip netns exec "$NS" mono "$OUT/stubs/CheckServer.exe" > "$OUT/stubs/checkserver.log" 2>&1 &
 PIDS+=($!)
 ip netns exec "$NS" mosquitto -p 1883 > "$OUT/stubs/mosquitto.log" 2>&1 &
@@ -57,7 +61,7 @@ for i in $(seq 100); do
 done
 
 set +e
-ip netns exec "$NS" env MONO_IOMAP=all NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" "$@"
+ip netns exec "$NS" env MONO_IOMAP=all NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" "$@"
 rc=$?
 set -e
 exit $rc
