@@ -5,7 +5,8 @@
 #   second namespace, nothing beyond), a hosts file mapping every host name the code names to
 #   loopback or that adapter, the check server (stubs/CheckServer, 127.0.0.1 with 127.0.0.2 as its
 #   alternate) and Debian's mosquitto (MQTT broker) inside it; the router stand-in's state file
-#   (stubs/Router) out/stubs/router.state, made once with a new UDN and kept between runs.
+#   (stubs/Router) out/stubs/router.state, made once with a new UDN and kept between runs; the
+#   network list stand-in's state file (stubs/NetworkList) out/stubs/networks.state.
 # Usage (as root, after the build): bash stubs/netenv.sh COMMAND [ARGS...]
 # The command runs in the current folder with MONO_IOMAP=all; what was started is stopped by process
 # id and the namespaces are removed at the end. Servers log to out/stubs/*.log.
@@ -61,7 +62,8 @@ for i in $(seq 100); do
 done
 
 set +e
-ip netns exec "$NS" env MONO_IOMAP=all NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" "$@"
+ip netns exec "$NS" env MONO_IOMAP=all NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" \
+    NWCHECK_NETWORKS="$OUT/stubs/networks.state" "$@"
 rc=$?
 set -e
 exit $rc
