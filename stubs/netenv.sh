@@ -6,7 +6,8 @@
 #   loopback or that adapter, the check server (stubs/CheckServer, 127.0.0.1 with 127.0.0.2 as its
 #   alternate) and Debian's mosquitto (MQTT broker) inside it; the router stand-in's state file
 #   (stubs/Router) out/stubs/router.state, made once with a new UDN and kept between runs; the
-#   network list stand-in's state file (stubs/NetworkList) out/stubs/networks.state.
+#   network list stand-in's state file (stubs/NetworkList) out/stubs/networks.state; a fresh copy of
+#   the registry seed stubs/registry as MONO_REGISTRY_PATH.
 # Usage (as root, after the build): bash stubs/netenv.sh COMMAND [ARGS...]
 # The command runs in the current folder with MONO_IOMAP=all; what was started is stopped by process
 # id and the namespaces are removed at the end. Servers log to out/stubs/*.log.
@@ -49,6 +50,8 @@ HOSTS
 : > "/etc/netns/$NS/resolv.conf"
 
 mkdir -p "$OUT/stubs"
+rm -rf "$OUT/stubs/registry"
+cp -r "$ROOT/stubs/registry" "$OUT/stubs/registry"
 ROUTER="$OUT/stubs/router.state"
 [ -f "$ROUTER" ] || printf 'udn uuid:%s\nname Home router (stand-in)\nexternal 198.51.100.7\n' \
     "$(cat /proc/sys/kernel/random/uuid)" > "$ROUTER"
@@ -62,7 +65,7 @@ for i in $(seq 100); do
 done
 
 set +e
-ip netns exec "$NS" env MONO_IOMAP=all NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" \
+ip netns exec "$NS" env MONO_IOMAP=all MONO_REGISTRY_PATH="$OUT/stubs/registry" NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" \
     NWCHECK_NETWORKS="$OUT/stubs/networks.state" "$@"
 rc=$?
 set -e
