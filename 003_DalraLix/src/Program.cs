@@ -14,8 +14,10 @@ namespace DalraLix
     ///   DalraLix.exe /check PORT[,PORT...]           ポートフォワード + テストパケット + フォワード解除
     ///   DalraLix.exe /check /direct PORT[,PORT...]   テストパケットのみ
     ///   DalraLix.exe /check /realwow                 RealWoW ドライバ・アダプタ・パケット
-    /// 結果は作業フォルダの WOLCheckError.xml。終了コード 0: エラーなし, 1: エラーあり,
-    /// 31: IO エラー, 32: 内部エラー, 100: 引数エラー。
+    ///   DalraLix.exe /enable /realwow [ADAPTER]      RealWoW を設定 (情報ファイルとリセットファイルを書く)
+    ///   DalraLix.exe /disable /realwow               RealWoW を解除
+    /// チェックの結果は作業フォルダの WOLCheckError.xml。終了コード 0: エラーなし, 1: エラーあり
+    /// (設定の失敗), 31: IO エラー, 32: 内部エラー, 100: 引数エラー。
     /// </summary>
     class Program
     {
@@ -54,14 +56,19 @@ namespace DalraLix
             List<Error<WOLCheckResult>> errors = new List<Error<WOLCheckResult>>();
             try {
                 Setting = ReadSetting();
-                if (args.Length == 2 && args[0] == "/check" && args[1] == "/realwow") {
+                if ((args.Length == 2 || args.Length == 3) && args[0] == "/enable" && args[1] == "/realwow") {
+                    return EnableRealWoW(args.Length == 3 ? args[2] : null);
+                } else if (args.Length == 2 && args[0] == "/disable" && args[1] == "/realwow") {
+                    new RealWoWClient().disableWoL();
+                    return EXIT_OK;
+                } else if (args.Length == 2 && args[0] == "/check" && args[1] == "/realwow") {
                     CheckRealWoW(errors);
                 } else if (args.Length == 3 && args[0] == "/check" && args[1] == "/direct") {
                     CheckPorts(args[2], false, errors);
                 } else if (args.Length == 2 && args[0] == "/check" && !args[1].StartsWith("/")) {
                     CheckPorts(args[1], true, errors);
                 } else {
-                    Console.Write("usage: $ {0} /check PORT[,PORT...]\r\n         {0} /check /direct PORT[,PORT...]\r\n         {0} /check /realwow\r\n", Environment.GetCommandLineArgs()[0]);
+                    Console.Write("usage: $ {0} /check PORT[,PORT...]\r\n         {0} /check /direct PORT[,PORT...]\r\n         {0} /check /realwow\r\n         {0} /enable /realwow [ADAPTER]\r\n         {0} /disable /realwow\r\n", Environment.GetCommandLineArgs()[0]);
                     return EXIT_PARAMETER;
                 }
             } catch (BussinessLogicException e) {
@@ -168,6 +175,23 @@ namespace DalraLix
             if (test.CheckRealWoW() != WOLConnectivityTest.RET_CODE.SUCCESS) {
                 errors.Add(new Error<WOLCheckResult>(WOLCheckResult.REALWOW_PACKET_UNREACHABLE));
             }
+        }
+
+        /// <summary>
+        /// RealWoW を設定する: リセットファイルを読み、中継サーバーに登録してドライバに読み込ませ、
+        /// 情報ファイルとリセットファイルを書く。
+        /// </summary>
+        static int EnableRealWoW(string adapter)
+        {
+            RealWoWClient client = new RealWoWClient();
+            RealWoWClient.RESET_TYPE reset = client.checkResetWoL();
+            if (!client.enableWoL(adapter)) {
+                Log("enableWoL failed");
+                return EXIT_CHECK_FAILED;
+            }
+            client.WriteInfoFileRenriNia(client.getRealtekNetworkAdapter().nic.Description, "B");
+            client.WriteResetFileRenriNia(reset);
+            return EXIT_OK;
         }
 
         /// <summary>

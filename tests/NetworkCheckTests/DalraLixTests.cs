@@ -121,3 +121,88 @@ namespace NetworkCheckTests
         }
     }
 }
+
+namespace NetworkCheckTests
+{
+    /// <summary>RealWoW set-up and release (J12) through DalraLix, with the driver stand-in's own state.</summary>
+    public class RealWoWSetUpTests : InWorkFolder
+    {
+        private const string MppfId = "5d0f3a9c2b7e4e61a8c4f09b3e2d7a15";   // stubs/registry
+        private readonly string previousDriver = Environment.GetEnvironmentVariable("NWCHECK_REALWOW");
+        private readonly string previousRegistry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+
+        public RealWoWSetUpTests()
+        {
+            Environment.SetEnvironmentVariable("NWCHECK_REALWOW", Path.Combine(Dir, "realwow.state"));
+        }
+
+        public override void Dispose()
+        {
+            Environment.SetEnvironmentVariable("NWCHECK_REALWOW", previousDriver);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", previousRegistry);
+            base.Dispose();
+        }
+
+        private static int DalraLix(string args)
+        {
+            string output;
+            return RunProgram("PELVARIX/DalraLix.exe", args, out output);
+        }
+
+        private static string Field(string file, string name)
+        {
+            return File.ReadAllLines(file).Single(l => l.StartsWith(name + ":")).Substring(name.Length + 1);
+        }
+
+        private static string Driver(string name)
+        {
+            return File.ReadAllLines("realwow.state").Single(l => l.StartsWith(name + " ")).Substring(name.Length + 1);
+        }
+
+        [Fact]
+        public void EnableRegistersLoadsTheDriverAndWritesTheInfoAndResetFiles()
+        {
+            Assert.Equal(0, DalraLix("/enable /realwow"));
+
+            Assert.Equal(Address + "=>127.0.0.1", Field("TeltaNix.txt", "REALWOW-ENABLE-IP"));
+            string key = Field("TeltaNix.txt", "REALWOW-REGIST-KEY");
+            Assert.NotEmpty(key);
+            Assert.Equal(new[] { "STATE:1", "MACADDR:RealWOW", "WANIP:0.0.0.0", "PORTNUM:0", "ADAPTER:" + Adapter, "TYPE:B" },
+                         File.ReadAllLines("WOLInfo.txt"));
+
+            Assert.Equal("1", Driver("enabled"));
+            Assert.Equal("127.0.0.1:9003", Driver("server"));
+            Assert.Equal(Address + ":50003", Driver("pc"));
+            string hex = Driver("keepalive_packet");
+            string kap = new string(Enumerable.Range(0, hex.Length / 2).Select(i => (char)Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray());
+            Assert.Contains("INF01", kap);
+            Assert.Contains(MppfId, kap);
+            Assert.Contains(key, kap);
+        }
+
+        [Fact]
+        public void SecondEnableKeepsTheCreateDateAndDisableReleasesTheDriver()
+        {
+            Assert.Equal(0, DalraLix("/enable /realwow"));
+            File.WriteAllText("TeltaNix.txt", File.ReadAllText("TeltaNix.txt").Replace("CREATEDATE:" + Field("TeltaNix.txt", "CREATEDATE"), "CREATEDATE:01/02/2025"));
+
+            Assert.Equal(0, DalraLix("/enable /realwow " + Adapter));
+            Assert.Equal("01/02/2025", Field("TeltaNix.txt", "CREATEDATE"));
+
+            Assert.Equal(0, DalraLix("/disable /realwow"));
+            Assert.Equal("0", Driver("enabled"));
+        }
+
+        [Fact]
+        public void EnableWithoutTheMppfIdFailsAndWritesNothing()
+        {
+            Directory.CreateDirectory("emptyregistry");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "emptyregistry"));
+
+            Assert.NotEqual(0, DalraLix("/enable /realwow"));
+            Assert.False(File.Exists("TeltaNix.txt"));
+            Assert.False(File.Exists("WOLInfo.txt"));
+            Assert.False(File.Exists("realwow.state"));
+        }
+    }
+}
