@@ -8,7 +8,7 @@
 #   (stubs/Router) out/stubs/router.state, made once with a new UDN and kept between runs; the
 #   network list stand-in's state file (stubs/NetworkList) out/stubs/networks.state; a fresh copy of
 #   the registry seed stubs/registry as MONO_REGISTRY_PATH; the RealWoW driver stand-in's state file
-#   (stubs/RealWoWDriver) out/stubs/realwow.state.
+#   (stubs/RealWoWDriver) out/stubs/realwow.state; stubs/bin (netsh, xdg-open) first on PATH.
 # Usage (as root, after the build): bash stubs/netenv.sh COMMAND [ARGS...]
 # The command runs in the current folder with MONO_IOMAP=all; what was started is stopped by process
 # id and the namespaces are removed at the end. Servers log to out/stubs/*.log.
@@ -66,7 +66,7 @@ for i in $(seq 100); do
 done
 
 set +e
-ip netns exec "$NS" env MONO_IOMAP=all MONO_REGISTRY_PATH="$OUT/stubs/registry" NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" \
+ip netns exec "$NS" env PATH="$ROOT/stubs/bin:$PATH" MONO_IOMAP=all MONO_REGISTRY_PATH="$OUT/stubs/registry" NWCHECK_ADAPTER=eth0 NWCHECK_ADDRESS="$ADDR" NWCHECK_ROUTER="$ROUTER" \
     NWCHECK_NETWORKS="$OUT/stubs/networks.state" NWCHECK_REALWOW="$OUT/stubs/realwow.state" "$@"
 rc=$?
 set -e

@@ -1,5 +1,4 @@
 using com.pelvitia.mc.tool.core;
-using SYSANOCheckTool;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Windows;
 using System.Drawing;
 using com.pelvitia.mc.tool.core;
-using com.pelvitia.mc.tool.core.realwow;
 using System.Reflection;
 
 using DalraLix;

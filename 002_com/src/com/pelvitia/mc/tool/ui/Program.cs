@@ -322,7 +322,8 @@ namespace com.pelvitia.mc.tool.ui
             Unknown = 0,
             Private = 1,
             Public = 2,
-            Authenticated = 3
+            Authenticated = 3,
+            NoNetwork = 4
         }
 
         /// <summary>
@@ -350,6 +351,8 @@ namespace com.pelvitia.mc.tool.ui
                     return NetworkCategory.Public;
                 case 7:
                     return NetworkCategory.Authenticated;
+                case 101:
+                    return NetworkCategory.NoNetwork;
                 case 32:
                 case 127:
                     throw new FatalSystemException( FatalSystemError.InternalError );
