@@ -9,21 +9,11 @@ namespace NetworkCheckTests
     /// <summary>DalraLix's checks (J9-J11), run as SyroLia runs them, from a folder laid out as its own.</summary>
     public class DalraLixTests : InWorkFolder
     {
-        private readonly string previousRouter = Environment.GetEnvironmentVariable("NWCHECK_ROUTER");
-        private readonly string previousRegistry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-
         public DalraLixTests()
         {
             LayOutRunFolder();
             File.WriteAllLines("router.state", new[] { "udn uuid:6a1f7c3e-0b2d-4c8e-9f15-2e7d4a9b0c33", "name test router", "external 198.51.100.41" });
-            Environment.SetEnvironmentVariable("NWCHECK_ROUTER", Path.Combine(Dir, "router.state"));
-        }
-
-        public override void Dispose()
-        {
-            Environment.SetEnvironmentVariable("NWCHECK_ROUTER", previousRouter);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", previousRegistry);
-            base.Dispose();
+            SetVariable("NWCHECK_ROUTER", Path.Combine(Dir, "router.state"));
         }
 
         /// <summary>Runs DalraLix and gives its exit code and the error IDs it stored.</summary>
@@ -83,7 +73,7 @@ namespace NetworkCheckTests
             Assert.Empty(errors);
 
             Directory.CreateDirectory("emptyregistry");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "emptyregistry"));
+            SetVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "emptyregistry"));
             Assert.NotEqual(0, Check("/check /realwow", out errors));
             Assert.Equal(new[] { "NO_REALWOW_DRIVER", "NO_REALWOW_ADAPTER" }, errors);
         }
@@ -128,19 +118,10 @@ namespace NetworkCheckTests
     public class RealWoWSetUpTests : InWorkFolder
     {
         private const string MppfId = "5d0f3a9c2b7e4e61a8c4f09b3e2d7a15";   // stubs/registry
-        private readonly string previousDriver = Environment.GetEnvironmentVariable("NWCHECK_REALWOW");
-        private readonly string previousRegistry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
 
         public RealWoWSetUpTests()
         {
-            Environment.SetEnvironmentVariable("NWCHECK_REALWOW", Path.Combine(Dir, "realwow.state"));
-        }
-
-        public override void Dispose()
-        {
-            Environment.SetEnvironmentVariable("NWCHECK_REALWOW", previousDriver);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", previousRegistry);
-            base.Dispose();
+            SetVariable("NWCHECK_REALWOW", Path.Combine(Dir, "realwow.state"));
         }
 
         private static int DalraLix(string args)
@@ -197,7 +178,7 @@ namespace NetworkCheckTests
         public void EnableWithoutTheMppfIdFailsAndWritesNothing()
         {
             Directory.CreateDirectory("emptyregistry");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "emptyregistry"));
+            SetVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "emptyregistry"));
 
             Assert.NotEqual(0, DalraLix("/enable /realwow"));
             Assert.False(File.Exists("TeltaNix.txt"));

@@ -7,17 +7,9 @@ namespace NetworkCheckTests
     /// <summary>getNetworkCategory (J13) against the network list stand-in, with its own state.</summary>
     public class GetNetworkCategoryTests : InWorkFolder
     {
-        private readonly string previousNetworks = Environment.GetEnvironmentVariable("NWCHECK_NETWORKS");
-
         public GetNetworkCategoryTests()
         {
-            Environment.SetEnvironmentVariable("NWCHECK_NETWORKS", Path.Combine(Dir, "networks.state"));
-        }
-
-        public override void Dispose()
-        {
-            Environment.SetEnvironmentVariable("NWCHECK_NETWORKS", previousNetworks);
-            base.Dispose();
+            SetVariable("NWCHECK_NETWORKS", Path.Combine(Dir, "networks.state"));
         }
 
         private static int Category(string args)

@@ -9,18 +9,11 @@ namespace NetworkCheckTests
     {
         private const string Udn = "uuid:0f6c1a2e-4b7d-4e0a-9c55-3d2f8a1b6e70";
         private const string External = "198.51.100.23";
-        private readonly string previousRouter = Environment.GetEnvironmentVariable("NWCHECK_ROUTER");
 
         public SetPortForwardTests()
         {
             File.WriteAllLines("router.state", new[] { "udn " + Udn, "name test router", "external " + External });
-            Environment.SetEnvironmentVariable("NWCHECK_ROUTER", Path.Combine(Dir, "router.state"));
-        }
-
-        public override void Dispose()
-        {
-            Environment.SetEnvironmentVariable("NWCHECK_ROUTER", previousRouter);
-            base.Dispose();
+            SetVariable("NWCHECK_ROUTER", Path.Combine(Dir, "router.state"));
         }
 
         private static int Forward(string args)

@@ -15,8 +15,6 @@ namespace NetworkCheckTests
     /// </summary>
     public class SyroLiaTests : InWorkFolder
     {
-        private readonly string previousRouter = Environment.GetEnvironmentVariable("NWCHECK_ROUTER");
-        private readonly string previousNetworks = Environment.GetEnvironmentVariable("NWCHECK_NETWORKS");
         private Thread ui;
         private Form form;
 
@@ -24,8 +22,8 @@ namespace NetworkCheckTests
         {
             File.Copy(Path.Combine(OutDir, "Configuration.json"), "Configuration.json");
             File.WriteAllLines("router.state", new[] { "udn uuid:2c9e4b1a-7d3f-4a60-8b2e-5f1c0d9a3e47", "name test router", "external 198.51.100.62" });
-            Environment.SetEnvironmentVariable("NWCHECK_ROUTER", Path.Combine(Dir, "router.state"));
-            Environment.SetEnvironmentVariable("NWCHECK_NETWORKS", Path.Combine(Dir, "networks.state"));
+            SetVariable("NWCHECK_ROUTER", Path.Combine(Dir, "router.state"));
+            SetVariable("NWCHECK_NETWORKS", Path.Combine(Dir, "networks.state"));
             // Program keeps the cheat sheet it read in a static table; each run starts without one
             ((Dictionary<string, string>)typeof(Program).GetField("_cheat_sheet", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
@@ -40,8 +38,6 @@ namespace NetworkCheckTests
             {
                 ui.Join(30000);
             }
-            Environment.SetEnvironmentVariable("NWCHECK_ROUTER", previousRouter);
-            Environment.SetEnvironmentVariable("NWCHECK_NETWORKS", previousNetworks);
             base.Dispose();
         }
 
