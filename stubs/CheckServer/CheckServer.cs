@@ -112,14 +112,20 @@ namespace CheckServer
         {
             while (true) {
                 TcpClient conn = listener.AcceptTcpClient();
-                new Thread(() => AnswerStunTcp(conn, a, p)).Start();
+                try {
+                    // 変更要求のクライアントは送信後すぐに切断する: 相手のアドレスは受け付けてすぐ読む
+                    var client = (IPEndPoint)conn.Client.RemoteEndPoint;
+                    new Thread(() => AnswerStunTcp(conn, client, a, p)).Start();
+                } catch (Exception ex) {
+                    Log("TCP STUN: {0}", ex.Message);
+                    conn.Close();
+                }
             }
         }
 
-        static void AnswerStunTcp(TcpClient conn, int a, int p)
+        static void AnswerStunTcp(TcpClient conn, IPEndPoint client, int a, int p)
         {
             try {
-                var client = (IPEndPoint)conn.Client.RemoteEndPoint;
                 byte[] req = ReadRequest(conn);
                 if (req.Length < 20) { conn.Close(); return; }
                 int ra, rp;

@@ -74,7 +74,7 @@ namespace Open.Nat
     {
         public Task CreatePortMapAsync(Mapping mapping)
         {
-            return Task.Run(() => RouterState.Change(s => {
+            return Answer.Of(() => RouterState.Change(s => {
                 s.Mappings.RemoveAll(m => m.Protocol == mapping.Protocol && m.PublicPort == mapping.PublicPort);
                 s.Mappings.Add(mapping);
             }));
@@ -83,7 +83,7 @@ namespace Open.Nat
         /// <summary>ない対応を消そうとするとルーターはエラー (NoSuchEntryInArray) を返す</summary>
         public Task DeletePortMapAsync(Mapping mapping)
         {
-            return Task.Run(() => RouterState.Change(s => {
+            return Answer.Of(() => RouterState.Change(s => {
                 if (s.Mappings.RemoveAll(m => m.Protocol == mapping.Protocol && m.PublicPort == mapping.PublicPort) == 0) {
                     throw new InvalidOperationException("UPnP error 714: NoSuchEntryInArray");
                 }
@@ -92,24 +92,47 @@ namespace Open.Nat
 
         public Task<IPAddress> GetExternalIPAsync()
         {
-            return Task.Run(() => RouterState.Load().External);
+            return Answer.Of(() => RouterState.Load().External);
         }
 
         /// <summary>その公開ポートの対応、なければ null</summary>
         public Task<Mapping> GetSpecificMappingAsync(Protocol protocol, int port)
         {
-            return Task.Run(() => RouterState.Load().Mappings.FirstOrDefault(m => m.Protocol == protocol && m.PublicPort == port));
+            return Answer.Of(() => RouterState.Load().Mappings.FirstOrDefault(m => m.Protocol == protocol && m.PublicPort == port));
         }
 
         public Task<IEnumerable<Mapping>> GetAllMappingsAsync()
         {
-            return Task.Run(() => (IEnumerable<Mapping>)RouterState.Load().Mappings);
+            return Answer.Of(() => (IEnumerable<Mapping>)RouterState.Load().Mappings);
         }
 
         public override string ToString()
         {
             RouterState s = RouterState.Load();
             return string.Format("{0} ({1}), external {2}, {3} mappings", s.Name, s.Udn, s.External, s.Mappings.Count);
+        }
+    }
+
+    /// <summary>
+    /// ルーターの答えを、その場で済ませた Task として返す (スレッドプールを使わない: Mono 6.8 では
+    /// 終了間際に動き出したワーカーがプロセス終了を 40 秒ほど止めることがある)。
+    /// </summary>
+    internal static class Answer
+    {
+        public static Task<T> Of<T>(Func<T> answer)
+        {
+            var result = new TaskCompletionSource<T>();
+            try {
+                result.SetResult(answer());
+            } catch (Exception e) {
+                result.SetException(e);
+            }
+            return result.Task;
+        }
+
+        public static Task Of(Action answer)
+        {
+            return Of<object>(() => { answer(); return null; });
         }
     }
 
@@ -184,7 +207,7 @@ namespace Rssdp
 
         public Task<SsdpDevice> GetDeviceInfo()
         {
-            return Task.Run(() => {
+            return Answer.Of(() => {
                 RouterState s = RouterState.Load();
                 if (s == null) {
                     throw new WebException("The router does not answer");
@@ -210,16 +233,16 @@ namespace Rssdp
         /// </summary>
         public Task<IEnumerable<DiscoveredSsdpDevice>> SearchAsync(string target)
         {
-            return Task.Run(() => {
-                using (var socket = new UdpClient(new IPEndPoint(IPAddress.Parse(localIp), 0))) {
-                    var found = new List<DiscoveredSsdpDevice>();
-                    RouterState s = RouterState.Load();
-                    if (s != null && (target == "upnp:rootdevice" || target == "urn:schemas-upnp-org:device:InternetGatewayDevice:1")) {
-                        found.Add(new DiscoveredSsdpDevice { Usn = s.Udn + "::" + target, NotificationType = target,
-                                                             DescriptionLocation = new Uri("http://router.invalid/rootDesc.xml") });
-                    }
-                    return (IEnumerable<DiscoveredSsdpDevice>)found;
+            return Answer.Of(() => {
+                // このホストのアドレスでなければ、ここで SocketException
+                new UdpClient(new IPEndPoint(IPAddress.Parse(localIp), 0)).Close();
+                var found = new List<DiscoveredSsdpDevice>();
+                RouterState s = RouterState.Load();
+                if (s != null && (target == "upnp:rootdevice" || target == "urn:schemas-upnp-org:device:InternetGatewayDevice:1")) {
+                    found.Add(new DiscoveredSsdpDevice { Usn = s.Udn + "::" + target, NotificationType = target,
+                                                         DescriptionLocation = new Uri("http://router.invalid/rootDesc.xml") });
                 }
+                return (IEnumerable<DiscoveredSsdpDevice>)found;
             });
         }
     }
