@@ -43,7 +43,7 @@ namespace CheckServer
                     var sock = new UdpClient(ep);
                     udp[ep.ToString()] = sock;
                     int ia = a, ip = p;
-                    threads.Add(new Thread(() => ServeStunUdp(sock, ia, ip)));
+                    threads.Add(new Thread(() => Serve(sock, (req, client, s) => AnswerStunUdp(req, client, ia, ip))));
                     var listener = new TcpListener(ep);
                     listener.Start();
                     threads.Add(new Thread(() => ServeStunTcp(listener, ia, ip)));
@@ -89,23 +89,16 @@ namespace CheckServer
 
         static IPEndPoint Changed(int a, int p) { return new IPEndPoint(addrs[1 - a], ports[1 - p]); }
 
-        static void ServeStunUdp(UdpClient sock, int a, int p)
+        /// <summary>UDP STUN: 変更要求で選んだアドレス・ポートのソケットから返す</summary>
+        static string AnswerStunUdp(byte[] req, IPEndPoint client, int a, int p)
         {
-            while (true) {
-                try {
-                    var client = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] req = sock.Receive(ref client);
-                    if (req.Length < 20) continue;
-                    int ra, rp;
-                    Choose(req, a, p, out ra, out rp);
-                    var from = new IPEndPoint(addrs[ra], ports[rp]);
-                    byte[] res = StunResponse(req, client, from, Changed(a, p));
-                    udp[from.ToString()].Send(res, res.Length, client);
-                    Log("UDP STUN {0} -> {1}, answered from {2}", client, sock.Client.LocalEndPoint, from);
-                } catch (Exception ex) {
-                    Log("UDP STUN: {0}", ex.Message);
-                }
-            }
+            if (req.Length < 20) return "ignored";
+            int ra, rp;
+            Choose(req, a, p, out ra, out rp);
+            var from = new IPEndPoint(addrs[ra], ports[rp]);
+            byte[] res = StunResponse(req, client, from, Changed(a, p));
+            udp[from.ToString()].Send(res, res.Length, client);
+            return "STUN answered from " + from;
         }
 
         static void ServeStunTcp(TcpListener listener, int a, int p)
@@ -139,15 +132,14 @@ namespace CheckServer
                 }
                 conn.Close();
                 // 変更要求: クライアントが同じポートで待ち受けるまで、選んだアドレスから接続し直す
-                var from = new IPEndPoint(addrs[ra], ports[rp]);
+                byte[] reply = StunResponse(req, client, new IPEndPoint(addrs[ra], ports[rp]), Changed(a, p));
                 for (int i = 0; i < 20; i++) {
                     Thread.Sleep(100);
                     var back = new TcpClient(new IPEndPoint(addrs[ra], 0));
                     try {
                         back.Connect(client);
-                        byte[] res = StunResponse(req, client, from, Changed(a, p));
                         NetworkStream s = back.GetStream();
-                        s.Write(res, 0, res.Length);
+                        s.Write(reply, 0, reply.Length);
                         s.ReadTimeout = 2000;
                         s.ReadByte();
                         Log("TCP STUN {0} -> {1}:{2}, answered by connecting back from {3}", client, addrs[a], ports[p], addrs[ra]);

@@ -75,7 +75,7 @@ namespace Open.Nat
         public Task CreatePortMapAsync(Mapping mapping)
         {
             return Answer.Of(() => RouterState.Change(s => {
-                s.Mappings.RemoveAll(m => m.Protocol == mapping.Protocol && m.PublicPort == mapping.PublicPort);
+                s.Mappings.RemoveAll(Entry(mapping.Protocol, mapping.PublicPort));
                 s.Mappings.Add(mapping);
             }));
         }
@@ -84,7 +84,7 @@ namespace Open.Nat
         public Task DeletePortMapAsync(Mapping mapping)
         {
             return Answer.Of(() => RouterState.Change(s => {
-                if (s.Mappings.RemoveAll(m => m.Protocol == mapping.Protocol && m.PublicPort == mapping.PublicPort) == 0) {
+                if (s.Mappings.RemoveAll(Entry(mapping.Protocol, mapping.PublicPort)) == 0) {
                     throw new InvalidOperationException("UPnP error 714: NoSuchEntryInArray");
                 }
             }));
@@ -98,7 +98,13 @@ namespace Open.Nat
         /// <summary>その公開ポートの対応、なければ null</summary>
         public Task<Mapping> GetSpecificMappingAsync(Protocol protocol, int port)
         {
-            return Answer.Of(() => RouterState.Load().Mappings.FirstOrDefault(m => m.Protocol == protocol && m.PublicPort == port));
+            return Answer.Of(() => RouterState.Load().Mappings.Find(Entry(protocol, port)));
+        }
+
+        /// <summary>ルーターの対応表はプロトコルと公開ポートで 1 件</summary>
+        private static Predicate<Mapping> Entry(Protocol protocol, int publicPort)
+        {
+            return m => m.Protocol == protocol && m.PublicPort == publicPort;
         }
 
         public Task<IEnumerable<Mapping>> GetAllMappingsAsync()
