@@ -37,8 +37,11 @@ namespace RichTextBoxLinks
             int start = SelectionStart;
             Color color = SelectionColor;
             Font font = SelectionFont;
+            int length = TextLength - SelectionLength;
             SelectedRtf = @"{\rtf1\ansi\uc1 " + text + "}";
-            int end = SelectionStart;
+            // Mono leaves the caret one character short after SelectedRtf: the end is taken from
+            // how much the text grew
+            int end = start + TextLength - length;
             Select(start, end - start);
             SelectionColor = Color.Blue;
             SelectionFont = new Font(font, font.Style | FontStyle.Underline);

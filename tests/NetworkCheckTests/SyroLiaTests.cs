@@ -133,7 +133,15 @@ namespace NetworkCheckTests
 
             Click("BackButton");
             Assert.True(Visible("SelectModePanel"));
-            RunCheck();
+            using (new Blocked("udp dport 65530"))   // the direct check's echo is lost: type A fails
+            {
+                RunCheck();
+            }
+            // the configured link reads in place, followed by the rest of its sentence
+            Assert.Equal("リモート起動(Wake on LAN)\r\nリモート起動(RealWoW方式)をご利用いただけます。\r\n"
+                         + "テストパケット方式のリモート起動はご利用いただけません。詳しくはサポートページをご覧ください。\r\n"
+                         + "・テストパケットによるパケット送受信テストに失敗しました。ファイアウォールでパケットがブロックされている可能性があります。\r\n",
+                         Text("ResultTextBox3"));
             Click("closeButton");
             Assert.True(ui.Join(30000));
         }
