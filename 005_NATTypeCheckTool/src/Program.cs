@@ -340,7 +340,7 @@ namespace NATTypeCheckTool
         public static byte[] CreateSTUNRequestPacket(NetworkCheckMethod method, byte[] txid)
         {
             return new byte[] { 0x00, 0x01, 0x00, 0x08,
-                                0x99, 0x12, 0xa4, 0x42, // Magic Cookie
+                                0x21, 0x12, 0xa4, 0x42, // Magic Cookie
                                 txid[0], txid[ 1], txid[ 2], txid[ 3], txid[ 4], txid[ 5],
                                 txid[6], txid[ 7], txid[ 8], txid[ 9], txid[10], txid[11],
                                 0x00, 0x03, 0x00, 0x04, 0x00,
@@ -349,7 +349,7 @@ namespace NATTypeCheckTool
         }
 
         /// <summary>
-        /// This matches CreateSTUNRequestPacket except for the first cookie byte, 0x21.
+        /// This matches CreateSTUNRequestPacket.
         /// </summary>
         public static byte[] CreateSTUNRequestPacketForTCP(NetworkCheckMethod method, byte[] txid)
         {
@@ -403,15 +403,15 @@ namespace NATTypeCheckTool
                             change_ipv4bytes[3].ToString();
 
             // The external port and address are XORed with the cookie bytes that
-            // CreateSTUNRequestPacket sends (0x99 0x12 0xA4 0x42), then swapped the same way as
+            // CreateSTUNRequestPacket sends (0x21 0x12 0xA4 0x42), then swapped the same way as
             // change_port.
             byte[] xport = new byte[4];
-            xport[1] = packet[62] ^= 0x99;
+            xport[1] = packet[62] ^= 0x21;
             xport[0] = packet[63] ^= 0x12;
             external_port = BitConverter.ToInt32(xport, 0);
 
             byte[] xipv4bytes = new byte[4];
-            xipv4bytes[0] = packet[64] ^= 0x99;
+            xipv4bytes[0] = packet[64] ^= 0x21;
             xipv4bytes[1] = packet[65] ^= 0x12;
             xipv4bytes[2] = packet[66] ^= 0xA4;
             xipv4bytes[3] = packet[67] ^= 0x42;

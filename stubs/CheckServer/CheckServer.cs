@@ -2,7 +2,7 @@
 // for every request the project's code sends:
 //   UDP and TCP STUN on PORT (3478) and PORT+1 of ADDRESS and ALTERNATE: 68-byte binding
 //   responses (MAPPED at 20, SOURCE at 32, CHANGED-ADDRESS at 44, XOR-MAPPED at 56 XORed with
-//   request bytes 4-7); CHANGE-REQUEST flags (byte 27: 4 = other address, 2 = other port) are
+//   the standard magic cookie 0x2112A442); CHANGE-REQUEST flags (byte 27: 4 = other address, 2 = other port) are
 //   answered from that address/port, over TCP by connecting back to the client's address and port.
 //   UDP 65530: WOL test packet [txid 4][MAC 6][port 2][nonce 4] answered by a 102-byte magic packet
 //   sent to the sender's address at that port.
@@ -83,7 +83,8 @@ namespace CheckServer
             PutAddress(b, 32, 0x0004, from);
             PutAddress(b, 44, 0x0005, changed);
             PutAddress(b, 56, 0x8020, client);
-            for (int i = 0; i < 6; i++) b[62 + i] ^= req[4 + (i < 2 ? i : i - 2)];
+            byte[] cookie = { 0x21, 0x12, 0xA4, 0x42 };
+            for (int i = 0; i < 6; i++) b[62 + i] ^= cookie[i < 2 ? i : i - 2];
             return b;
         }
 

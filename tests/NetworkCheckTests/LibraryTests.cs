@@ -25,6 +25,33 @@ namespace NetworkCheckTests
             }
             Assert.False(new TcpConnectionCheck().checkConnect("127.0.0.1", port));
         }
+
+        [Fact]
+        public void CheckConnectRetriesOnANewSocketAfterATryTimesOut()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            try
+            {
+                using (new Blocked("tcp dport " + port))
+                {
+                    Assert.False(new TcpConnectionCheck().checkConnect("127.0.0.1", port));
+                }
+
+                // The first try's SYN is lost; the port answers again after 1.5 s.
+                var blocked = new Blocked("tcp dport " + port);
+                using (blocked)
+                using (new System.Threading.Timer(_ => blocked.Dispose(), null, 1500, -1))
+                {
+                    Assert.True(new TcpConnectionCheck().checkConnect("127.0.0.1", port));
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
     }
 
     public class FileManagerTests : InWorkFolder

@@ -44,7 +44,16 @@ namespace com.pelvitia.mc.tool.core
             {
                 // When given, replies are read from this second socket while requests still go out
                 // from localPort.
-                bindReceiveSocket = new UdpClient((int)localReceivePort);
+                try
+                {
+                    bindReceiveSocket = new UdpClient((int)localReceivePort);
+                }
+                catch
+                {
+                    // 受信ポートを取れなければ、送信用にBindしたポートも解放する
+                    bindSocket.Close();
+                    throw;
+                }
                 bindReceiveSocket.Client.SendTimeout = sendTimeout;
                 bindReceiveSocket.Client.ReceiveTimeout = receiveTimeout;
             }

@@ -38,8 +38,10 @@ namespace com.pelvitia.mc.tool.core
                 do
                 {
                     // The process can exit between WaitForExit and these reads, so they are
-                    // guarded again here; the properties below throw once it has exited.
+                    // guarded again here; the properties below throw once it has exited, and a
+                    // read that throws ends this poll only (WaitForExit then ends the loop).
                     if (!myProcess.HasExited)
+                    try
                     {
                         myProcess.Refresh();
 
@@ -97,6 +99,9 @@ namespace com.pelvitia.mc.tool.core
                             LogManager.Log(log.ToString());
                             log.Clear();
                         }
+                    }
+                    catch (InvalidOperationException)
+                    {
                     }
                 } while (myProcess.WaitForExit(1000) == false);
 

@@ -63,9 +63,8 @@ namespace com.pelvitia.mc.tool.core
                         //受信
                         ms = new MemoryStream();
                         byte[] resBytes = new byte[1024];
-                        // Reads until no more bytes are buffered. A reply that arrives in two
-                        // parts with a gap between them is cut short and then fails the length
-                        // check.
+                        // Reads until no more bytes are buffered and at least the 68 reply bytes
+                        // have come, so a reply that arrives in two parts is read whole.
                         do
                         {
                             int resSize = ntwStream.Read(resBytes, 0, resBytes.Length);
@@ -74,7 +73,7 @@ namespace com.pelvitia.mc.tool.core
                                 break; //読み込めるものが無ければbreak
                             }
                             ms.Write(resBytes, 0, resSize);
-                        } while (ntwStream.DataAvailable);
+                        } while (ntwStream.DataAvailable || ms.Length < 68);
 
                         response = ms.ToArray();
 
@@ -193,6 +192,23 @@ namespace com.pelvitia.mc.tool.core
                 {
                     try
                     {
+                        // 前回の試行で受け付けた接続とリスナーを閉じる
+                        if (ntwStreamW != null)
+                        {
+                            ntwStreamW.Close();
+                            ntwStreamW = null;
+                        }
+                        if (tcpclientW != null)
+                        {
+                            tcpclientW.Close();
+                            tcpclientW = null;
+                        }
+                        if (server != null)
+                        {
+                            server.Stop();
+                            server = null;
+                        }
+
                         tcpclient = tryConnect(
                             remoteHost,
                             remotePort,
@@ -238,6 +254,7 @@ namespace com.pelvitia.mc.tool.core
                             continue;
                         }
 
+                        tcpclientW.ReceiveTimeout = receiveTimeout;
                         ntwStreamW = tcpclientW.GetStream();
 
                         //受信
@@ -251,7 +268,7 @@ namespace com.pelvitia.mc.tool.core
                                 break; //読み込めるものが無ければbreak
                             }
                             ms.Write(resBytes, 0, resSize);
-                        } while (ntwStreamW.DataAvailable);
+                        } while (ntwStreamW.DataAvailable || ms.Length < 68);
 
                         response = ms.ToArray();
 
@@ -259,9 +276,8 @@ namespace com.pelvitia.mc.tool.core
                         // read, before the reply is checked.
                         ntwStreamW.WriteByte(0);
 
-                        // The connections and listener from a failed try are not closed before the
-                        // next try. The listener is only stopped in the exception paths and in
-                        // finally.
+                        // The connections and listener from a failed try are closed when the next
+                        // try starts, and in finally.
                         if ((response == null) || (response.Length != 68))
                         {
                             response = null;
@@ -406,7 +422,8 @@ namespace com.pelvitia.mc.tool.core
 
                 tcpclient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(true, 0));
                 IPEndPoint localEP = new IPEndPoint(IPAddress.Any, localPort);
-                // This bind is done once; every retry reuses the same bound socket.
+                // This bind is done once; every retry reuses the same bound socket, except after a
+                // timeout, which leaves the connect pending and so needs a new socket.
                 tcpclient.Client.Bind(localEP);
 
                 while (i < connectRetryCount)
@@ -433,6 +450,11 @@ namespace com.pelvitia.mc.tool.core
                     catch (TimeoutException)
                     {
                         //エラー時再接続を試みる
+                        // 接続要求中のソケットでは再接続できないため、同じ設定で作り直す
+                        tcpclient.Close();
+                        tcpclient = new TcpClient();
+                        tcpclient.Client.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+                        tcpclient.Client.Bind(localEP);
                         i++;
                     }
                     catch (SocketException exSocket)

@@ -20,6 +20,11 @@ namespace com.pelvitia.mc.tool.core
         private static TcpClient tcpclient = null;
 
         /// <summary>
+        /// 現在の Accept が待つリスナー。前回タイムアウトした Accept の遅れたコールバックは無視する。
+        /// </summary>
+        private static TcpListener currentListener = null;
+
+        /// <summary>
         /// Starts the listener and waits up to timeoutMSec for one incoming connection. The state
         /// is static, so only one Accept may run at a time.
         /// </summary>
@@ -28,6 +33,7 @@ namespace com.pelvitia.mc.tool.core
             //同期イベントを制御し、接続を要求するスレッドを進めるかブロックする。
             TimeoutObject.Reset();
             socketexception = null;
+            currentListener = listener;
 
             listener.Start();
             listener.BeginAcceptTcpClient(CallBackMethod, listener);
@@ -49,7 +55,7 @@ namespace com.pelvitia.mc.tool.core
                 //タイムアウトエラーを表示
                 listener.Stop();
                 // Stopping the listener makes the pending accept complete with an error. That late
-                // callback still sets the shared event and fields.
+                // callback is ignored once the next Accept has started on another listener.
                 throw new System.TimeoutException("TimeOut Exception");
             }
 
@@ -59,6 +65,11 @@ namespace com.pelvitia.mc.tool.core
         //このメソッドは非同期処理が完了したときに呼ばれる。
         private static void CallBackMethod(IAsyncResult asyncresult)
         {
+            if (asyncresult.AsyncState != currentListener)
+            {
+                return;
+            }
+
             try
             {
                 IsConnectionSuccessful = false;

@@ -19,6 +19,11 @@ namespace com.pelvitia.mc.tool.core
         private static Exception socketexception;
 
         /// <summary>
+        /// 現在の Connect が待つクライアント。前回タイムアウトした Connect の遅れたコールバックは無視する。
+        /// </summary>
+        private static TcpClient currentClient = null;
+
+        /// <summary>
         /// Connects with a timeout by waiting on the async callback. The static fields mean only
         /// one Connect may run at a time across the process.
         /// </summary>
@@ -27,6 +32,7 @@ namespace com.pelvitia.mc.tool.core
             //同期イベントを制御し、接続を要求するスレッドを進めるかブロックする。
             TimeoutObject.Reset();
             socketexception = null;
+            currentClient = tcpclient;
 
             tcpclient.BeginConnect(remoteHost, remotePort, new AsyncCallback(CallBackMethod), tcpclient);
 
@@ -56,6 +62,11 @@ namespace com.pelvitia.mc.tool.core
         //このメソッドは非同期処理が完了したときに呼ばれる。
         private static void CallBackMethod(IAsyncResult asyncresult)
         {
+            if (asyncresult.AsyncState != currentClient)
+            {
+                return;
+            }
+
             try
             {
                 IsConnectionSuccessful = false;

@@ -61,6 +61,12 @@ namespace com.pelvitia.mc.tool.core
                     catch (TimeoutException)
                     {
                         //エラー時再接続を試みる
+                        // 接続要求中のソケットでは再接続できないため、同じ設定で作り直す
+                        tcpclient.Close();
+                        tcpclient = new TcpClient();
+                        tcpclient.Client.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+                        tcpclient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+                        tcpclient.Client.Bind(localEP);
                         i++;
                     }
                     catch (SocketException exSocket)

@@ -48,10 +48,10 @@ namespace com.pelvitia.mc.tool.network
 			buffer[5] = 0x12; // Magic Cookie
 			buffer[6] = 0xa4; // Magic Cookie
 			buffer[7] = 0x42; // Magic Cookie
-			buffer[8] = (byte)((0xFF00000000000000L & time) >> 60); // Transaction ID
-			buffer[9] = (byte)((0xFF000000000000L & time) >> 52); // Transaction ID
-			buffer[10] = (byte)((0xFF0000000000L & time) >> 44); // Transaction ID
-			buffer[11] = (byte)((0xFF00000000L & time) >> 34); // Transaction ID
+			buffer[8] = (byte)((0xFF00000000000000L & time) >> 56); // Transaction ID
+			buffer[9] = (byte)((0xFF000000000000L & time) >> 48); // Transaction ID
+			buffer[10] = (byte)((0xFF0000000000L & time) >> 40); // Transaction ID
+			buffer[11] = (byte)((0xFF00000000L & time) >> 32); // Transaction ID
 			buffer[12] = (byte)((0xFF000000L & time) >> 24); // Transaction ID
 			buffer[13] = (byte)((0xFF0000L & time) >> 16); // Transaction ID
 			buffer[14] = (byte)((0xFF00L & time) >> 8); // Transaction ID
@@ -333,7 +333,7 @@ namespace com.pelvitia.mc.tool.network
 							{
 								//④	Server2受信
 								StringBuilder fileArguments = new StringBuilder();
-								fileArguments.AppendFormat("dum add {0} UDP ", localPortB);
+								fileArguments.AppendFormat("dum add {0} TCP ", localPortB);
 								fileArguments.AppendFormat("{0}", this.checkData.NetworkIP);
 								fileArguments.AppendFormat(" {0}", "MyCloud");
 								LogManager.Log(fileArguments.ToString());
@@ -402,7 +402,7 @@ namespace com.pelvitia.mc.tool.network
 								//Port Forward 情報登録解除
 								result = 1;
 								fileArguments.Clear();
-								fileArguments.AppendFormat("dum remove {0} UDP {1}", localPortB, "MyCloud");
+								fileArguments.AppendFormat("dum remove {0} TCP {1}", localPortB, "MyCloud");
 								LogManager.Log(fileArguments.ToString());
 								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
 
