@@ -128,6 +128,9 @@ namespace NetworkCheckTests
             Assert.Equal("ルーター(NAT)の種類\r\nご利用いただけるルーター(フルコーンNAT)です。\r\n", Text("ResultTextBox2"));
             Assert.Equal("リモート起動(Wake on LAN)\r\nリモート起動をご利用いただけます。\r\n", Text("ResultTextBox3"));
             Assert.True(OnUI(() => Control<PictureBox>("ResultMark3").Visible && Control<PictureBox>("ResultMark3").Image != null));
+            // every step of the check was counted, so the progress bar ended full
+            int[] bar = OnUI(() => new[] { Control<ProgressBar>("progressBar").Value, Control<ProgressBar>("progressBar").Maximum });
+            Assert.Equal(bar[1], bar[0]);
             // the category was made private for the check and set back afterwards
             Assert.Equal(Adapter + " Public", File.ReadAllText("networks.state").Trim());
 

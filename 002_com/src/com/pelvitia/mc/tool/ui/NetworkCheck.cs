@@ -169,14 +169,15 @@ namespace com.pelvitia.mc.tool.ui
         public int GetNumberOfCheckSteps()
         {
             // Must match the step() calls in Check one for one. Check calls step once for Type B,
-            // once for the category change, once for UPnP and once for the restore, so the fixed
-            // part is three here against four calls there; e.g. with all three checks enabled
-            // Check calls step 7 times while this returns 6.
+            // once for the category change, once for UPnP and once for the restore, and runs STUN
+            // also when only WOL is enabled; e.g. with all three checks enabled it calls step 7
+            // times.
             int steps = 0;
             steps++;  // デバイス確認
             steps++;  // UPnP確認
             steps++;  // ConnectivityLevel確認
-            if (EnableSTUNCheck)
+            steps++;  // ネットワークカテゴリ復元
+            if (EnableWOLCheck || EnableSTUNCheck)
             {
                 steps++;
             }

@@ -409,12 +409,16 @@ namespace com.pelvitia.mc.tool.ui
                         {
                             // Every root cause needs a key in WOLCheckTypeAResultMessage, or the
                             // indexer throws.
-                            ng[l + 1] = WOLCheckTypeAResultMessage[typea_error[l]];
+                            var m = WOLCheckTypeAResultMessage[typea_error[l]];
+                            if (m == null || m == "" || m == "-") continue;
+                            ng[l + 1] = m;
                         }
                         ng[typea_error.Count + 1] = ResultMessage[IndexResult.WOLCheckTypeBResultNG];
                         for (var l = 0; l < typeb_error.Count; ++l)
                         {
-                            ng[typea_error.Count + 2 + l] = WOLCheckTypeBResultMessage[typeb_error[l]];
+                            var m = WOLCheckTypeBResultMessage[typeb_error[l]];
+                            if (m == null || m == "" || m == "-") continue;
+                            ng[typea_error.Count + 2 + l] = m;
                         }
                         AppendCheckDescriptions(texts[o], desc, ok, ng);
                         texts[o].Refresh();
@@ -566,9 +570,9 @@ namespace com.pelvitia.mc.tool.ui
         public void PrepareProgressBar(ProgressBar bar, int numberOfChecking)
         {
             bar.Minimum = 0;
-            // The three extra steps are on top of one step per check. For example, 3 checks give
-            // Maximum 6, so six calls to StepProgressBar reach the end.
-            bar.Maximum = numberOfChecking + 3;
+            // numberOfChecking counts every step of the check. For example, all three checks give
+            // Maximum 7, so seven calls to StepProgressBar reach the end.
+            bar.Maximum = numberOfChecking;
             bar.Value = 0;
             bar.Refresh();
         }
