@@ -75,9 +75,9 @@ namespace DalraLix {
         /// </summary>
         public RealWoWInfo getRealtekNetworkAdapter()
         {
-            // A cached result is returned without re-scanning, so adapter or address changes after
-            // the first call are not seen.
-            if (mRealWoWInfo != null)
+            // A cached unmatched result (isEnable false) is scanned again, so an adapter that comes
+            // up or gets its address later is found.
+            if (mRealWoWInfo != null && mRealWoWInfo.isEnable)
             {
                 return mRealWoWInfo;
             }
@@ -190,8 +190,8 @@ namespace DalraLix {
             {
                 Log("Exception {0}:{1}", ee, ee.Message);
             }
-            // Only an unmatched (or exception) result is cached, so later calls keep returning an
-            // info with nic null.
+            // Only an unmatched (or exception) result is stored; as isEnable is false, later calls
+            // scan again.
             mRealWoWInfo = rInfo;
             return rInfo;
         }
@@ -352,8 +352,7 @@ namespace DalraLix {
 
             string srvname = Program.Setting.RealWoWHostName;
             ushort srvpoert = Program.Setting.RealWoWHostPort;
-            // Registration goes to the configured host and port, but the driver below is given the
-            // RealWoWHostPort constant, so both must point at the same relay.
+            // Registration and the driver below both use the configured host and port.
             regKey = registServer(srvname, srvpoert, id);
             if (regKey == null) {
                 Log("No regKey");
@@ -382,7 +381,7 @@ namespace DalraLix {
                 IPHostEntry srvhost = Dns.GetHostEntry(srvname);
                 // Only the first resolved address is used for the driver's server endpoint.
                 remoteIP = srvhost.AddressList[0].ToString();
-                ushort port = RealWoWHostPort;
+                ushort port = srvpoert;
                 Log("Server = {0}:{1}", remoteIP, port);
 
                 RealWoWAPI.SOCKADDR_IN srv = RealWoWAPI.createSOCKADDR_IN(srvhost.AddressList[0], port);
@@ -559,8 +558,9 @@ namespace DalraLix {
                                 //RECIEVE
                                 regKey = rcvtlv.getStringRealWoWData(TLS_TYPE.KEY);
                                 // An empty key counts as no answer and triggers another send; if
-                                // it happens on the last try, the empty string is returned.
+                                // it happens on the last try, null is returned.
                                 if (regKey.Length == 0) {
+                                    regKey = null;
                                     continue;
                                 }
                                 Log("Rcv RealWoWRegRes id={0} key={1}", rcvtlv.getStringRealWoWData(TLS_TYPE.ID), regKey);
@@ -627,10 +627,9 @@ namespace DalraLix {
                     foreach (string lank1_key in regKey.GetSubKeyNames()) {
                         Log("### NetworkProtocolRegistry = {0} ###", lank1_key);
                         using (RegistryKey lank1_regKey = regKey.OpenSubKey(lank1_key)) {
-                            // A subkey without Description gives null, Regex.Match then throws,
-                            // and the outer catch ends the scan returning false.
+                            // A subkey without Description gives null and is skipped.
                             string desc = (string)lank1_regKey.GetValue("Description");
-                            if (realtek.Match(desc).Success) {
+                            if (desc != null && realtek.Match(desc).Success) {
                                 Log("Found - {0} \\ {1}", parsent, lank1_key);
                                 return true;
                             }

@@ -46,7 +46,7 @@ namespace DalraLix
             byte[] request_packet = new byte[]
             {
                 0x00, 0x01, 0x00, 0x08,
-                0x99, 0x12, 0xA4, 0x42,
+                0x21, 0x12, 0xA4, 0x42,
                 txid[0],txid[1],txid[2],txid[3],txid[4],txid[5],txid[6],txid[7],txid[8],txid[9],txid[10],txid[11],
                 0x00, 0x03, 0x00, 0x04,
                 0x00, 0x00, 0x00, 0x00
@@ -106,14 +106,13 @@ namespace DalraLix
 
             byte[] external_port_arr = new byte[4];
             // The address bytes are un-XORed with the magic cookie 0x2112A442 for
-            // XOR-MAPPED-ADDRESS, shifted by one hex digit here. This also changes the caller's
-            // packet array in place.
-            external_port_arr[1] = (packet[62] ^= 0x99);
+            // XOR-MAPPED-ADDRESS. This also changes the caller's packet array in place.
+            external_port_arr[1] = (packet[62] ^= 0x21);
             external_port_arr[0] = (packet[63] ^= 0x12);
             external_port = BitConverter.ToInt32(external_port_arr, 0);
 
             byte[] external_ipaddr_arr = new byte[4];
-            external_ipaddr_arr[0] = (packet[64] ^= 0x99);
+            external_ipaddr_arr[0] = (packet[64] ^= 0x21);
             external_ipaddr_arr[1] = (packet[65] ^= 0x12);
             external_ipaddr_arr[2] = (packet[66] ^= 0xA4);
             external_ipaddr_arr[3] = (packet[67] ^= 0x42);

@@ -58,7 +58,16 @@ namespace DalraLix
             // ports match.
             if (send_port != recv_port)
             {
-                recver = new UdpClient(recv_port);
+                try
+                {
+                    recver = new UdpClient(recv_port);
+                }
+                catch
+                {
+                    // 受信ポートを取れなければ、送信用にBindしたポートも解放する
+                    sender.Close();
+                    throw;
+                }
                 recver.Client.SendTimeout = sendTimeout; // milli seconds
                 recver.Client.ReceiveTimeout = receiveTimeout; // milli seconds
             }

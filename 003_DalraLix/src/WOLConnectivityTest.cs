@@ -60,8 +60,7 @@ namespace DalraLix
             // so the exception reaches the caller.
             UdpClient cli = new UdpClient(recv_port);
     
-            // The send socket uses an ephemeral port. It is not closed in the finally block; only
-            // cli is closed.
+            // The send socket uses an ephemeral port. Both sockets are closed in the finally block.
             UdpClient sendcli = new UdpClient();
             cli.Client.SendTimeout = Timeout;
             
@@ -137,6 +136,7 @@ namespace DalraLix
             finally
             {
                 cli.Close();
+                sendcli.Close();
             }
 
             Log("==== CheckWOLPacket(): {0}", RET_CODE.RECEIVEPACKETERROR);

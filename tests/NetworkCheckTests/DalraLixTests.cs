@@ -72,6 +72,21 @@ namespace NetworkCheckTests
             Assert.Equal(0, Check("/check /realwow", out errors));
             Assert.Empty(errors);
 
+            // a protocol key without a Description, listed before the driver's (tmpfs lists the
+            // newest entry first), is passed over
+            string registry = Path.Combine("/dev/shm", Path.GetFileName(Dir));
+            try
+            {
+                Assert.Equal(0, Shell.Run("cp", "-r '" + Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") + "' " + registry));
+                Directory.CreateDirectory(registry + "/LocalMachine/system/currentcontrolset/control/network/{4d36e975-e325-11ce-bfc1-08002be10318}/{00000000-0000-0000-0000-000000000000}");
+                SetVariable("MONO_REGISTRY_PATH", registry);
+                Assert.Equal(0, Check("/check /realwow", out errors));
+            }
+            finally
+            {
+                Directory.Delete(registry, true);
+            }
+
             Directory.CreateDirectory("emptyregistry");
             SetVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "emptyregistry"));
             Assert.NotEqual(0, Check("/check /realwow", out errors));
