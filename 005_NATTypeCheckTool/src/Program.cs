@@ -57,7 +57,8 @@ namespace NATTypeCheckTool
             NetworkAdapterType adaptertype;
             IPAddress ipaddr;
             PhysicalAddress macaddr;
-            if (!GetNetworkAdapter(out adaptererr, out adaptertype, out ipaddr, out macaddr))
+            // GetNetworkAdapter succeeds without an IPv4 address; that also leaves nothing to check from.
+            if (!GetNetworkAdapter(out adaptererr, out adaptertype, out ipaddr, out macaddr) || ipaddr == null)
             {
                 Log("自分自身のIPアドレスが取得できません. 原因:{0}", adaptererr);
                 WriteResult("AdapterError:" + adaptererr,
@@ -539,7 +540,7 @@ namespace NATTypeCheckTool
                     txid = GenerateTransationID();
                     request_packet = CreateSTUNRequestPacket(NetworkCheckMethod.SAME_IPADDR_SAME_PORT, txid);
                     Log("シンメトリックNATの判定1: start Sever1, ChangeIP:off, ChangePort:off, LocalPortB:{0}", port2);
-                    if (!client.Request(port2, request_packet, chg_ipaddr, chg_port, port2, out resp_packet)) {
+                    if (!client.Request(port2, request_packet, stun_host, stun_port, port2, out resp_packet)) {
                         Log("Error on port-forwarding");
                         return NATType.SYMMETRIC;
                     } else {
@@ -550,7 +551,7 @@ namespace NATTypeCheckTool
                     txid = GenerateTransationID();
                     request_packet = CreateSTUNRequestPacket(NetworkCheckMethod.DIFFERENT_IPADDR_DIFFERENT_PORT, txid);
                     Log("シンメトリックNATの判定2: start Sever1, ChangeIP:on, ChangePort:on, LocalPortB:{0}", port2);
-                    if (!client.Request(port2, request_packet, chg_ipaddr, chg_port, port2, out resp_packet)) {
+                    if (!client.Request(port2, request_packet, stun_host, stun_port, port2, out resp_packet)) {
                         Log("UDP packet not received");
                         return NATType.SYMMETRIC_HOME;
                     } else {

@@ -225,6 +225,8 @@ namespace NATTypeCheckTool
         private bool connect_is_ok;
         private Exception connect_exception;
         private ManualResetEvent connect_timeout_event = new ManualResetEvent(false);
+        // 現在の Connect のクライアント。前回タイムアウトした Connect の遅れたコールバックは無視する。
+        private TcpClient connect_client;
         /// <summary>
         /// The call waits at most connectTimeout, and that wait does not grow between retries. It
         /// returns true on success and rethrows the error the callback caught. It returns false if
@@ -235,6 +237,7 @@ namespace NATTypeCheckTool
         {
             connect_timeout_event.Reset();
             connect_exception = null;
+            connect_client = tcp;
             tcp.BeginConnect(remoteHost, remotePort, new AsyncCallback(EndConnect), tcp);
             if (connect_timeout_event.WaitOne(connectTimeout, false) == true)
             {
@@ -246,6 +249,7 @@ namespace NATTypeCheckTool
         }
         private void EndConnect(IAsyncResult asyncresult)
         {
+            if (asyncresult.AsyncState != connect_client) return;
             connect_is_ok = false;
             try
             {
@@ -272,6 +276,8 @@ namespace NATTypeCheckTool
         private bool accept_is_ok;
         private Exception accept_exception;
         private ManualResetEvent accept_timeout_event = new ManualResetEvent(false);
+        // 現在の Accept のリスナー。前回タイムアウトした Accept の遅れたコールバックは無視する。
+        private TcpListener accept_listener;
         /// <summary>
         /// Starts the listener and waits up to acceptTimeout for one inbound connection. It returns
         /// null if the callback found the listener already stopped.
@@ -281,6 +287,7 @@ namespace NATTypeCheckTool
             accept_exception = null;
             accept_client = null;
             accept_timeout_event.Reset();
+            accept_listener = listener;
             listener.Start();
             listener.BeginAcceptTcpClient(new AsyncCallback(EndAccept), listener);
             if (accept_timeout_event.WaitOne(acceptTimeout, false) == true)
@@ -295,6 +302,7 @@ namespace NATTypeCheckTool
         }
         private void EndAccept(IAsyncResult asyncresult)
         {
+            if (asyncresult.AsyncState != accept_listener) return;
             accept_is_ok = false;
             try
             {

@@ -42,7 +42,13 @@ namespace NATTypeCheckTool
             // When both ports are equal, one socket does both jobs, and the finally block closes
             // it only once.
             if (send_port != recv_port) {
-                recv_sock = new UdpClient(recv_port);
+                try {
+                    recv_sock = new UdpClient(recv_port);
+                } catch {
+                    // 受信ポートを取れなければ、送信用にBindしたポートも解放する
+                    send_sock.Close();
+                    throw;
+                }
                 recv_sock.Client.SendTimeout = sendTimeout;
                 recv_sock.Client.ReceiveTimeout = receiveTimeout;
             } else {

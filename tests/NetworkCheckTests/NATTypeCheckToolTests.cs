@@ -52,6 +52,19 @@ namespace NetworkCheckTests
             }
             Assert.Equal(new[] { "AdapterError:ADAPTER_NOT_FOUND", "UDPFirewall:false", "NATType:UNKNOWN",
                                  "IPAddress:UNKNOWN", "MACAddress:UNKNOWN" }, lines.Take(5));
+
+            // an adapter that is up without an IPv4 address leaves no address to check from
+            Assert.Equal(0, Shell.Ip("addr del " + Address + "/24 dev " + Adapter));
+            try
+            {
+                lines = RunTool();
+            }
+            finally
+            {
+                Shell.Ip("addr add " + Address + "/24 dev " + Adapter);
+            }
+            Assert.Equal(new[] { "AdapterError:NONE", "UDPFirewall:false", "NATType:UNKNOWN",
+                                 "IPAddress:UNKNOWN", "MACAddress:UNKNOWN" }, lines.Take(5));
         }
     }
 }
