@@ -114,9 +114,8 @@ namespace SetPortForwardTNG
             protocol = Protocol.Udp; // DUMMY
             ipaddr = IPAddress.None; // DUMMY
 
-            // Any integer is accepted, including zero, negative values and values above 65535;
-            // there is no range check here.
-            if (!int.TryParse(   portnum_text                , out portnum )) { return false; }
+            // Only a port number from 1 to 65535 is accepted.
+            if (!int.TryParse(   portnum_text                , out portnum ) || portnum < 1 || portnum > 65535) { return false; }
 
             // Protocol matching is case-insensitive, and only "tcp" or "udp" is accepted.
             if     ( protocol_text.ToLower() == "tcp") {
