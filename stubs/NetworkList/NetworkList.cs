@@ -1,5 +1,5 @@
 // STAND-IN: the Windows network list service, seen through the members of
-// Microsoft.WindowsAPICodePack.Net that 004_getNetworkCategoryTNG calls (the library is not served
+// Microsoft.WindowsAPICodePack.Net that getNetworkCategoryTNG calls (the library is not served
 // here and wraps a Windows service). The connected networks are this host's up, non-loopback
 // adapters, one network each. Each network's category is kept in the state file that the
 // environment variable NWCHECK_NETWORKS names (stubs/netenv.sh points it at out/stubs/networks.state),

@@ -1,5 +1,5 @@
 // STAND-IN: a UPnP router (InternetGatewayDevice), seen through the members of the Open.Nat and
-// Rssdp libraries that 006_SetPortForwardTNG calls. Neither library is served here and the router
+// Rssdp libraries that SetPortForwardTNG calls. Neither library is served here and the router
 // is a device, so this keeps the router's port-mapping table, external address and device
 // description in the state file that the environment variable NWCHECK_ROUTER names (stubs/netenv.sh
 // points it at out/stubs/router.state). Each run reads and writes that file, so a mapping added in
