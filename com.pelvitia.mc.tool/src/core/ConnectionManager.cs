@@ -1,3 +1,4 @@
+using com.pelvitia.mc.tool.common;
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -98,13 +99,13 @@ namespace com.pelvitia.mc.tool.core
 
                     // Only 68 and 102 byte replies are kept; anything else is dropped and the next
                     // attempt starts.
-                    if ((response == null) || ((response.Length != 68) && (response.Length != 102)))
+                    if ((response == null) || ((response.Length != Const.STUN_BINDING_RESPONSE_LENGTH) && (response.Length != Const.MAGIC_PACKET_LENGTH)))
                     {
                         response = null;
                         continue;
                     }
 
-                    if (response.Length == 68)
+                    if (response.Length == Const.STUN_BINDING_RESPONSE_LENGTH)
                     {
                         bool bEqual = true;
                         // A 68 byte reply must match the request in bytes 8 to 19; 102 byte

@@ -1,3 +1,4 @@
+using com.pelvitia.mc.tool.common;
 using System;
 using System.Text;
 using System.Xml.Serialization;
@@ -137,7 +138,7 @@ namespace com.pelvitia.mc.tool.core
                 LogManager.Log(ex.ToString());
                 // 99 also comes back when the process itself exits with 99; callers cannot tell
                 // the two apart.
-                result = 99;
+                result = Const.EXITCODE_INNERERROR;
             }
             finally
             {

@@ -1,3 +1,4 @@
+using com.pelvitia.mc.tool.common;
 using System;
 using System.IO;
 
@@ -11,13 +12,13 @@ namespace com.pelvitia.mc.tool.core
         /// </summary>
         public static void Log(string logMessage)
         {
-            if (!File.Exists("SYSANOCheckLog.txt"))
+            if (!File.Exists(Const.LOG_FILE_NAME))
             {
                 return;
             }
             // The file is opened and closed on every call, so each line is on disk at once. Calls
             // from several threads can still collide.
-            using (StreamWriter w = File.AppendText("SYSANOCheckLog.txt"))
+            using (StreamWriter w = File.AppendText(Const.LOG_FILE_NAME))
             {
                 w.Write("{0} {1} : ",
                     DateTime.Now.ToShortDateString(),

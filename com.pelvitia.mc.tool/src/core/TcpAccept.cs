@@ -74,12 +74,12 @@ namespace com.pelvitia.mc.tool.core
             {
                 IsConnectionSuccessful = false;
 
-                TcpListener tcpclient0 = asyncresult.AsyncState as TcpListener;
+                TcpListener listener = asyncresult.AsyncState as TcpListener;
                 // The Server socket is checked before EndAcceptTcpClient. If the listener has
                 // already been stopped, the accept is not completed here.
-                if (tcpclient0.Server != null)
+                if (listener.Server != null)
                 {
-                    tcpclient = tcpclient0.EndAcceptTcpClient(asyncresult);
+                    tcpclient = listener.EndAcceptTcpClient(asyncresult);
                     //接続成功
                     IsConnectionSuccessful = true;
                 }

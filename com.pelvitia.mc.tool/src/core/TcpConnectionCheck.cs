@@ -1,3 +1,4 @@
+using com.pelvitia.mc.tool.common;
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -126,8 +127,6 @@ namespace com.pelvitia.mc.tool.core
         {
             // Port 0 lets the system choose any free local port.
             ushort localPort = 0;
-            int connectRetryCount = 7;
-            int connectTimeout = 1000;
             TcpClient tcpclient = null;
 
             try
@@ -136,8 +135,8 @@ namespace com.pelvitia.mc.tool.core
                     remoteHost,
                     remotePort,
                     localPort,
-                    connectRetryCount,
-                    connectTimeout);
+                    Const.TCP_CONNECT_RETRY_COUNT,
+                    Const.TCP_CONNECT_TIMEOUT);
 
                 if (tcpclient == null)
                 {

@@ -87,14 +87,14 @@ namespace com.pelvitia.mc.tool.network
 			//5:ADF 6:APF 7:Server1受信不可
 			//8:Server2受信不可 9:予備 10:予備
 			//11:予備 12:予備 13:予備
-			NetworkConnectionCheckRes.ResultCode = 0;
-			NetworkConnectionCheckRes.NATType = 0;
+			NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_SUCCESS;
+			NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_UNDEFINED;
 
 			var WANAddress = string.Empty;
 			int WANPort = -1;
 
 			string serverHostName = "stun.service.example";
-			int port = 3478;
+			int port = Const.STUN_SEND_PORT_X;
 			int localPort = localPortA;
 
 			ConnectionManager connectionManager = new ConnectionManager();
@@ -112,14 +112,14 @@ namespace com.pelvitia.mc.tool.network
 				message[27] = 0x00; // Length
 
 				LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:off, LocalPortA:" + localPortA.ToString());
-				responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, 1000, 100, 7);
+				responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, Const.UDP_SEND_TIMEOUT, Const.UDP_RECEIVE_TIMEOUT, Const.RETRY_COUNT_NAT);
 
 				if (responseData != null)
 				{
 					LogManager.Log("SendAndReceive packet received");
 					// The reply must be exactly 68 bytes, because the fixed offsets below read up
 					// to index 67. Any other length leaves NATType at 0.
-					if (responseData.Length == 68)
+					if (responseData.Length == Const.STUN_BINDING_RESPONSE_LENGTH)
 					{
 						bool isTransactionIDGetReceive = true;
 						for (int i = 8; i < 20; i++)
@@ -135,7 +135,7 @@ namespace com.pelvitia.mc.tool.network
 						if (!isTransactionIDGetReceive)
 						{
 							LogManager.Log("TransactionID invalid.");
-							NetworkConnectionCheckRes.ResultCode = 27;
+							NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 						}
 						// The port is big-endian on the wire. It is swapped into the low two bytes
 						// so that BitConverter reads it on a little-endian host. Example: bytes
@@ -177,13 +177,13 @@ namespace com.pelvitia.mc.tool.network
 						// happens on the path. This result is recorded as type 1.
 						if (WANAddress == this.checkData.NetworkIP && WANPort == localPort)
 						{
-							NetworkConnectionCheckRes.NATType = 1;
+							NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_NOTHING;
 						}
 					}
 					else
 					{
 						LogManager.Log("Receive data invalid.");
-						NetworkConnectionCheckRes.ResultCode = 27;
+						NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 					}
 				}
 				else
@@ -191,14 +191,14 @@ namespace com.pelvitia.mc.tool.network
 					LogManager.Log("SendAndReceive packet not received");
 					// No reply from Server1 at all gives type 7. NetworkConnectionCheck then stops
 					// at once.
-					NetworkConnectionCheckRes.NATType = 7;
+					NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_UPD_BLOCK;
 				}
 			}
 			catch (Exception e)
 			{
 				LogManager.Log("firewall check error");
 				LogManager.Log(e.ToString());
-				NetworkConnectionCheckRes.ResultCode = 27;
+				NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 			}
 
 			// These are written even after a failure. WANIP stays empty and WANPort stays -1 when
@@ -231,18 +231,18 @@ namespace com.pelvitia.mc.tool.network
 			//9:PortForward失敗	10:SComp送信不可
 			//11:SComp受信不可 12:SComp不整合
 			//13:Port受信不可	14:PortForward送信不可
-			NetworkConnectionCheckRes.ResultCode = 0;
+			NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_SUCCESS;
 
 			// Types 1 and 7 from the first check are already final, so they are passed through
 			// without probing.
-			if (this.checkData.NATType == 1 || this.checkData.NATType == 7)
+			if (this.checkData.NATType == Const.NAT_TYPE_NOTHING || this.checkData.NATType == Const.NAT_TYPE_UPD_BLOCK)
 			{
 				NetworkConnectionCheckRes.NATType = this.checkData.NATType;
 				return NetworkConnectionCheckRes;
 			}
 
 			string serverHostName = "stun.service.example";
-			int port = 3478;
+			int port = Const.STUN_SEND_PORT_X;
 			int localPort = localPortA;
 
 			ConnectionManager connectionManager = new ConnectionManager();
@@ -260,12 +260,12 @@ namespace com.pelvitia.mc.tool.network
 				message[27] = 0x06; // Length
 
 				LogManager.Log("SendAndReceive start Sever1, ChangeIP:on, ChangePort:on, LocalPortA:" + localPortA.ToString());
-				responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, 1000, 100, 7);
+				responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, Const.UDP_SEND_TIMEOUT, Const.UDP_RECEIVE_TIMEOUT, Const.RETRY_COUNT_NAT);
 
 				if (responseData != null)
 				{
 					LogManager.Log("SendAndReceive packet received");
-					NetworkConnectionCheckRes.NATType = 2;
+					NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_FULL;
 				}
 				else
 				{
@@ -280,12 +280,12 @@ namespace com.pelvitia.mc.tool.network
 					message[27] = 0x02; // Length
 
 					LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:on, LocalPortA:" + localPortA.ToString());
-					responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, 1000, 100, 7);
+					responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, Const.UDP_SEND_TIMEOUT, Const.UDP_RECEIVE_TIMEOUT, Const.RETRY_COUNT_NAT);
 
 					if (responseData != null)
 					{
 						LogManager.Log("SendAndReceive packet received");
-						NetworkConnectionCheckRes.NATType = 3;
+						NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_LIMITATION;
 					}
 					else
 					{
@@ -306,7 +306,7 @@ namespace com.pelvitia.mc.tool.network
 						LogManager.Log("SendAndReceive start Sever2, ChangeIP:off, ChangePort:off, LocalPortA");
 						// This reply is not length-checked. A reply shorter than 68 bytes throws
 						// in the reads below and ends in ResultCode 27.
-						responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, 1000, 100, 7);
+						responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, Const.UDP_SEND_TIMEOUT, Const.UDP_RECEIVE_TIMEOUT, Const.RETRY_COUNT_NAT);
 
 						if (responseData != null)
 						{
@@ -332,7 +332,7 @@ namespace com.pelvitia.mc.tool.network
 							if (this.checkData.WANIP == serverAddress
 								&& this.checkData.WANPort == serverPort)
 							{
-								NetworkConnectionCheckRes.NATType = 4;
+								NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_PORT_LIMITATION;
 							}
 							else
 							{
@@ -340,19 +340,19 @@ namespace com.pelvitia.mc.tool.network
 								StringBuilder fileArguments = new StringBuilder();
 								fileArguments.AppendFormat("dum add {0} UDP ", localPortB);
 								fileArguments.AppendFormat("{0}", this.checkData.NetworkIP);
-								fileArguments.AppendFormat(" {0}", "MyCloud");
+								fileArguments.AppendFormat(" {0}", Const.PORT_STRING);
 								LogManager.Log(fileArguments.ToString());
 
 								int result = 1;
 								FileManager fileManager = new FileManager();
 								// A nonzero exit code from the helper is treated as a failed
 								// forward.
-								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
+								result = fileManager.ProcessCaller(Const.UPNP_FILE_NAME, fileArguments.ToString());
 
 								if (result != 0)
 								{
 									LogManager.Log("Error on port-forwarding");
-									NetworkConnectionCheckRes.NATType = 9;
+									NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_SYMMETRIC;
 								}
 								else
 								{
@@ -364,13 +364,13 @@ namespace com.pelvitia.mc.tool.network
 									message[27] = 0x00; // Length
 
 									serverHostName = "stun.service.example";
-									port = 3478;
+									port = Const.STUN_SEND_PORT_X;
 									// Probes from localPortB, the port that was just forwarded to
 									// this host's NetworkIP.
 									localPort = localPortB;
 
 									LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:off, LocalPortB:" + localPortB.ToString());
-									responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, 1000, 100, 7);
+									responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, Const.UDP_SEND_TIMEOUT, Const.UDP_RECEIVE_TIMEOUT, Const.RETRY_COUNT_NAT);
 
 									if (responseData != null)
 									{
@@ -384,33 +384,33 @@ namespace com.pelvitia.mc.tool.network
 										message[27] = 0x06; // Length
 
 										LogManager.Log("SendAndReceive start Sever1, ChangeIP:on, ChangePort:on, LocalPortB:" + localPortB.ToString());
-										responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, 1000, 100, 7);
+										responseData = connectionManager.SendAndReceiveUdpClient(serverHostName, port, localPort, message, Const.UDP_SEND_TIMEOUT, Const.UDP_RECEIVE_TIMEOUT, Const.RETRY_COUNT_NAT);
 
 										if (responseData != null)
 										{
 											LogManager.Log("SendAndReceive packet received");
 											// A reply from a changed IP and port through the
 											// forward gives type 6, and no reply gives type 5.
-											NetworkConnectionCheckRes.NATType = 6;
+											NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_SYMMETRIC_INTERNET;
 										}
 										else
 										{
 											LogManager.Log("SendAndReceive packet not received");
-											NetworkConnectionCheckRes.NATType = 5;
+											NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_SYMMETRIC_HOME;
 										}
 									}
 									else
 									{
 										LogManager.Log("SendAndReceive packet not received");
-										NetworkConnectionCheckRes.NATType = 9;
+										NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_SYMMETRIC;
 									}
 								}
 								//Port Forward情報登録解除
 								result = 1;
 								fileArguments.Clear();
-								fileArguments.AppendFormat("dum remove {0} UDP {1}", localPortB, "MyCloud");
+								fileArguments.AppendFormat("dum remove {0} UDP {1}", localPortB, Const.PORT_STRING);
 								LogManager.Log(fileArguments.ToString());
-								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
+								result = fileManager.ProcessCaller(Const.UPNP_FILE_NAME, fileArguments.ToString());
 
 								if (result != 0)
 								{
@@ -426,7 +426,7 @@ namespace com.pelvitia.mc.tool.network
 						else
 						{
 							LogManager.Log("SendAndReceive packet not received");
-							NetworkConnectionCheckRes.NATType = 8;
+							NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_UNKNOWN;
 						}
 					}
 				}
@@ -436,7 +436,7 @@ namespace com.pelvitia.mc.tool.network
 				LogManager.Log("NetworkConnectionCheck check error");
 				LogManager.Log(e.ToString());
 				// NATType keeps whatever value was set before the exception.
-				NetworkConnectionCheckRes.ResultCode = 27;
+				NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 			}
 
 			this.checkData.NATType = NetworkConnectionCheckRes.NATType;

@@ -85,14 +85,14 @@ namespace com.pelvitia.mc.tool.network
 			//13:ADF 14:APF 15:Server1受信不可
 			//16:Server2受信不可 17:予備 18:予備
 			//19:予備 20:予備 21:予備
-			NetworkConnectionCheckRes.ResultCode = 0;
-			NetworkConnectionCheckRes.NATType = 0;
+			NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_SUCCESS;
+			NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_UNDEFINED;
 
 			var WANAddress = string.Empty;
 			int WANPort = -1;
 
 			string serverHostName = "stun.service.example";
-			int port = 3478;
+			int port = Const.STUN_SEND_PORT_X;
 			int localPort = localPortA;
 
 			TcpConnectionManager connectionManager = new TcpConnectionManager();
@@ -110,14 +110,14 @@ namespace com.pelvitia.mc.tool.network
 
 				LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:off, LocalPortA");
 				// serverInfo1へ送信してserverInfo1から返ってくる
-				responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000);
+				responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, Const.TCP_CONNECT_RETRY_COUNT, Const.TCP_CONNECT_TIMEOUT, Const.RETRY_COUNT_NAT, Const.TCP_SEND_TIMEOUT, Const.TCP_RECEIVE_TIMEOUT);
 
 				if (responseData != null)
 				{
 					LogManager.Log("SendAndReceive packet received");
 					// The reply must be exactly 68 bytes, because the fixed offsets below read up
 					// to index 67. Any other length leaves NATType at 0.
-					if (responseData.Length == 68)
+					if (responseData.Length == Const.STUN_BINDING_RESPONSE_LENGTH)
 					{
 						bool isTransactionIDGetReceive = true;
 						for (int i = 8; i < 20; i++)
@@ -132,7 +132,7 @@ namespace com.pelvitia.mc.tool.network
 						if (!isTransactionIDGetReceive)
 						{
 							LogManager.Log("TransactionID invalid.");
-							NetworkConnectionCheckRes.ResultCode = 27;
+							NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 						}
 
 						// The big-endian wire port is swapped into the low bytes for BitConverter
@@ -174,13 +174,13 @@ namespace com.pelvitia.mc.tool.network
 						// seen. This is recorded as type 1.
 						if (WANAddress == this.checkData.NetworkIP && WANPort == localPort)
 						{
-							NetworkConnectionCheckRes.NATType = 1;
+							NetworkConnectionCheckRes.NATType = Const.NAT_TYPE_NOTHING;
 						}
 					}
 					else
 					{
 						LogManager.Log("Receive data invalid.");
-						NetworkConnectionCheckRes.ResultCode = 27;
+						NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 					}
 
 				}
@@ -189,14 +189,14 @@ namespace com.pelvitia.mc.tool.network
 					LogManager.Log("SendAndReceive packet not received");
 					// No reply from Server1 gives type 15. NetworkConnectionCheck passes this
 					// through without probing.
-					NetworkConnectionCheckRes.NATType = 15;
+					NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_UPD_BLOCK;
 				}
 			}
 			catch (Exception e)
 			{
 				LogManager.Log("firewall check error");
 				LogManager.Log(e.ToString());
-				NetworkConnectionCheckRes.ResultCode = 27;
+				NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 			}
 
 			// Stored even on failure. WANIP stays empty and WANPort stays -1 when nothing was
@@ -229,17 +229,17 @@ namespace com.pelvitia.mc.tool.network
 			//17:PortForward失敗	18:SComp送信不可
 			//19:SComp受信不可 20:SComp不整合
 			//21:Port受信不可	22:PortForward送信不可
-			NetworkConnectionCheckRes.ResultCode = 0;
+			NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_SUCCESS;
 
 			// Types 1 and 15 are final and are returned unchanged.
-			if (this.checkData.NATType == 1 || this.checkData.NATType == 15)
+			if (this.checkData.NATType == Const.NAT_TYPE_NOTHING || this.checkData.NATType == Const.TCP_NAT_TYPE_UPD_BLOCK)
 			{
 				NetworkConnectionCheckRes.NATType = this.checkData.NATType;
 				return NetworkConnectionCheckRes;
 			}
 
 			string serverHostName = "stun.service.example";
-			int port = 3478;
+			int port = Const.STUN_SEND_PORT_X;
 			int localPort = localPortA;
 
 			TcpConnectionManager connectionManager = new TcpConnectionManager();
@@ -257,12 +257,12 @@ namespace com.pelvitia.mc.tool.network
 				message[27] = 0x06; // Length
 
 				LogManager.Log("SendAndReceive start Sever1, ChangeIP:on, ChangePort:on, LocalPortA");
-				responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000, 1000);
+				responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, Const.TCP_CONNECT_RETRY_COUNT, Const.TCP_CONNECT_TIMEOUT, Const.RETRY_COUNT_NAT, Const.TCP_SEND_TIMEOUT, Const.TCP_RECEIVE_TIMEOUT, Const.TCP_ACCEPT_TIMEOUT);
 
 				if (responseData != null)
 				{
 					LogManager.Log("SendAndReceive packet received");
-					NetworkConnectionCheckRes.NATType = 10;
+					NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_FULL;
 				}
 				else
 				{
@@ -277,12 +277,12 @@ namespace com.pelvitia.mc.tool.network
 					message[27] = 0x02; // Length
 
 					LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:on, LocalPortA");
-					responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000, 1000);
+					responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, Const.TCP_CONNECT_RETRY_COUNT, Const.TCP_CONNECT_TIMEOUT, Const.RETRY_COUNT_NAT, Const.TCP_SEND_TIMEOUT, Const.TCP_RECEIVE_TIMEOUT, Const.TCP_ACCEPT_TIMEOUT);
 
 					if (responseData != null)
 					{
 						LogManager.Log("SendAndReceive packet received");
-						NetworkConnectionCheckRes.NATType = 11;
+						NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_LIMITATION;
 					}
 					else
 					{
@@ -301,7 +301,7 @@ namespace com.pelvitia.mc.tool.network
 
 						LogManager.Log("SendAndReceive start Sever2, ChangeIP:off, ChangePort:off, LocalPortA");
 						//change serverInfo2へ送信してchange serverInfo2から返ってくる
-						responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000);
+						responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, Const.TCP_CONNECT_RETRY_COUNT, Const.TCP_CONNECT_TIMEOUT, Const.RETRY_COUNT_NAT, Const.TCP_SEND_TIMEOUT, Const.TCP_RECEIVE_TIMEOUT);
 
 						if (responseData != null)
 						{
@@ -327,7 +327,7 @@ namespace com.pelvitia.mc.tool.network
 							if (this.checkData.WANIP == serverAddress
 								&& this.checkData.WANPort == serverPort)
 							{
-								NetworkConnectionCheckRes.NATType = 12;
+								NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_PORT_LIMITATION;
 							}
 							else
 							{
@@ -335,19 +335,19 @@ namespace com.pelvitia.mc.tool.network
 								StringBuilder fileArguments = new StringBuilder();
 								fileArguments.AppendFormat("dum add {0} TCP ", localPortB);
 								fileArguments.AppendFormat("{0}", this.checkData.NetworkIP);
-								fileArguments.AppendFormat(" {0}", "MyCloud");
+								fileArguments.AppendFormat(" {0}", Const.PORT_STRING);
 								LogManager.Log(fileArguments.ToString());
 
 								int result = 1;
 								FileManager fileManager = new FileManager();
 								// A nonzero exit code from the helper counts as a failed forward,
 								// which is type 17.
-								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
+								result = fileManager.ProcessCaller(Const.UPNP_FILE_NAME, fileArguments.ToString());
 
 								if (result != 0)
 								{
 									LogManager.Log("Error on port-forwarding");
-									NetworkConnectionCheckRes.NATType = 17;
+									NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_SYMMETRIC;
 								}
 								else
 								{
@@ -359,12 +359,12 @@ namespace com.pelvitia.mc.tool.network
 									message[27] = 0x00; // Length
 
 									serverHostName = "stun.service.example";
-									port = 3478;
+									port = Const.STUN_SEND_PORT_X;
 									// The remaining probes use localPortB, the forwarded port.
 									localPort = localPortB;
 
 									LogManager.Log("SendAndReceive start Sever1, ChangeIP:off, ChangePort:off, LocalPortB");
-									responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000);
+									responseData = connectionManager.SendAndReceiveSameConnection(serverHostName, port, localPort, message, Const.TCP_CONNECT_RETRY_COUNT, Const.TCP_CONNECT_TIMEOUT, Const.RETRY_COUNT_NAT, Const.TCP_SEND_TIMEOUT, Const.TCP_RECEIVE_TIMEOUT);
 
 									if (responseData != null)
 									{
@@ -378,33 +378,33 @@ namespace com.pelvitia.mc.tool.network
 										message[27] = 0x06; // Length
 
 										LogManager.Log("SendAndReceive start Sever1, ChangeIP:on, ChangePort:on, LocalPortB");
-										responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, 7, 1000, 7, 1000, 1000, 1000);
+										responseData = connectionManager.SendAndReceiveAnotherConnection(serverHostName, port, localPort, message, Const.TCP_CONNECT_RETRY_COUNT, Const.TCP_CONNECT_TIMEOUT, Const.RETRY_COUNT_NAT, Const.TCP_SEND_TIMEOUT, Const.TCP_RECEIVE_TIMEOUT, Const.TCP_ACCEPT_TIMEOUT);
 
 										if (responseData != null)
 										{
 											LogManager.Log("SendAndReceive packet received");
 											// A reply from a changed IP and port gives type 14,
 											// and no reply gives type 13.
-											NetworkConnectionCheckRes.NATType = 14;
+											NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_SYMMETRIC_INTERNET;
 										}
 										else
 										{
 											LogManager.Log("SendAndReceive packet not received");
-											NetworkConnectionCheckRes.NATType = 13;
+											NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_SYMMETRIC_HOME;
 										}
 									}
 									else
 									{
 										LogManager.Log("SendAndReceive packet not received");
-										NetworkConnectionCheckRes.NATType = 17;
+										NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_SYMMETRIC;
 									}
 								}
 								//Port Forward 情報登録解除
 								result = 1;
 								fileArguments.Clear();
-								fileArguments.AppendFormat("dum remove {0} TCP {1}", localPortB, "MyCloud");
+								fileArguments.AppendFormat("dum remove {0} TCP {1}", localPortB, Const.PORT_STRING);
 								LogManager.Log(fileArguments.ToString());
-								result = fileManager.ProcessCaller("PELVARIX\\SetPortForward.exe", fileArguments.ToString());
+								result = fileManager.ProcessCaller(Const.UPNP_FILE_NAME, fileArguments.ToString());
 
 								if (result != 0)
 								{
@@ -420,7 +420,7 @@ namespace com.pelvitia.mc.tool.network
 						else
 						{
 							LogManager.Log("SendAndReceive packet not received");
-							NetworkConnectionCheckRes.NATType = 16;
+							NetworkConnectionCheckRes.NATType = Const.TCP_NAT_TYPE_UNKNOWN;
 						}
 					}
 				}
@@ -430,7 +430,7 @@ namespace com.pelvitia.mc.tool.network
 				LogManager.Log("Tcp NetworkConnectionCheck check error");
 				LogManager.Log(e.ToString());
 				// NATType keeps the last value set before the exception.
-				NetworkConnectionCheckRes.ResultCode = 27;
+				NetworkConnectionCheckRes.ResultCode = Const.EXITCODE_ERRORFIREWALLUPDBLOCKCHECK;
 			}
 
 			this.checkData.NATType = NetworkConnectionCheckRes.NATType;

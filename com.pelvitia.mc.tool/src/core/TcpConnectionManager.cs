@@ -1,3 +1,4 @@
+using com.pelvitia.mc.tool.common;
 using System;
 using System.IO;
 using System.Net;
@@ -73,20 +74,20 @@ namespace com.pelvitia.mc.tool.core
                                 break; //読み込めるものが無ければbreak
                             }
                             ms.Write(resBytes, 0, resSize);
-                        } while (ntwStream.DataAvailable || ms.Length < 68);
+                        } while (ntwStream.DataAvailable || ms.Length < Const.STUN_BINDING_RESPONSE_LENGTH);
 
                         response = ms.ToArray();
 
                         // Over TCP only a 68 byte reply is accepted, unlike UDP, which also
                         // accepts 102 bytes.
-                        if ((response == null) || (response.Length != 68))
+                        if ((response == null) || (response.Length != Const.STUN_BINDING_RESPONSE_LENGTH))
                         {
                             response = null;
                             i++;            
                             continue;
                         }
                         
-                        if (response.Length == 68)
+                        if (response.Length == Const.STUN_BINDING_RESPONSE_LENGTH)
                         {
                             bool bEqual = true;
                             // The reply must echo bytes 8 to 19 of the request, the same check as
@@ -218,7 +219,7 @@ namespace com.pelvitia.mc.tool.core
 
                         if (tcpclient == null)
                         {
-                            i++; ;
+                            i++;
                             continue;
                         }
 
@@ -268,7 +269,7 @@ namespace com.pelvitia.mc.tool.core
                                 break; //読み込めるものが無ければbreak
                             }
                             ms.Write(resBytes, 0, resSize);
-                        } while (ntwStreamW.DataAvailable || ms.Length < 68);
+                        } while (ntwStreamW.DataAvailable || ms.Length < Const.STUN_BINDING_RESPONSE_LENGTH);
 
                         response = ms.ToArray();
 
@@ -278,14 +279,14 @@ namespace com.pelvitia.mc.tool.core
 
                         // The connections and listener from a failed try are closed when the next
                         // try starts, and in finally.
-                        if ((response == null) || (response.Length != 68))
+                        if ((response == null) || (response.Length != Const.STUN_BINDING_RESPONSE_LENGTH))
                         {
                             response = null;
                             i++;
                             continue;
                         }
 
-                        if (response.Length == 68)
+                        if (response.Length == Const.STUN_BINDING_RESPONSE_LENGTH)
                         {
                             bool bEqual = true;
                             for (int bMidx = 8; bMidx < 20; bMidx++)
