@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Xml.Xsl;
-using TcpConnectionCheck = com.pelvitia.mc.tool.core.TcpConnectionCheck;
 
 namespace com.pelvitia.mc.tool.ui
 {

@@ -181,12 +181,12 @@ namespace com.pelvitia.mc.tool.ui
             // IDs are compared by their enum name, so a result reported more than once counts only
             // once, and each name must be a key in priority_map or the lookup below throws
             // KeyNotFoundException.
-            HashSet<string> stuw = new HashSet<string>();  // ・stuw => 同じ値を格納できない。
+            HashSet<string> idNames = new HashSet<string>();  // ・idNames => 同じ値を格納できない。
             List<DalraLix.WOLCheckResult> e;
 
             foreach (DalraLix.Error<DalraLix.WOLCheckResult> wol_r in ws)
             {
-                stuw.Add(wol_r.ID.ToString());
+                idNames.Add(wol_r.ID.ToString());
             }
 
             e = new List<DalraLix.WOLCheckResult>();  // =>ツールのエラーを格納するリストを作る。
@@ -194,15 +194,15 @@ namespace com.pelvitia.mc.tool.ui
             // An error is dropped when any other error in the same set appears in its priority_map
             // entry, meaning that other error is treated as its root cause. For example,
             // NO_REALWOW_DRIVER together with NO_REALWOW_ADAPTER keeps only NO_REALWOW_ADAPTER.
-            foreach (string checkNetwork in stuw)
+            foreach (string idName in idNames)
             {
                 bool superseded = false;
-                foreach (string check in stuw)
+                foreach (string otherName in idNames)
                 {
                     // Skipping self-comparison matters: a name listed in its own entry would
                     // otherwise always be dropped.
-                    if (checkNetwork == check) continue;
-                    if (priority_map[checkNetwork].Contains(check))
+                    if (idName == otherName) continue;
+                    if (priority_map[idName].Contains(otherName))
                     {
                         superseded = true;
                         break;
@@ -210,11 +210,11 @@ namespace com.pelvitia.mc.tool.ui
                 }
                 if (superseded) continue;
                 DalraLix.WOLCheckResult r;
-                if (!Enum.TryParse(checkNetwork, out r)) throw new FatalSystemException(FatalSystemError.InternalError);
+                if (!Enum.TryParse(idName, out r)) throw new FatalSystemException(FatalSystemError.InternalError);
                 // A surviving root cause that is in fatalcheckerror_map stops the whole sort with
                 // FatalCheckException, so no partial list is returned. Which fatal error is raised
                 // depends on HashSet enumeration order when several survive.
-                if (fatalcheckerror_map.ContainsKey(checkNetwork)) throw new FatalCheckException(fatalcheckerror_map[checkNetwork]);
+                if (fatalcheckerror_map.ContainsKey(idName)) throw new FatalCheckException(fatalcheckerror_map[idName]);
                 // The order of the output list follows HashSet enumeration, not the order of the
                 // input list.
                 e.Add(r);
@@ -384,7 +384,7 @@ namespace com.pelvitia.mc.tool.ui
                         {
                             var m = WOLCheckTypeAResultMessage[error[l]];
                             if (m == null || m == "" || m == "-") continue;
-                            ng[l + 1] = (WOLCheckTypeAResultMessage[error[l]]);
+                            ng[l + 1] = m;
                         }
                         AppendCheckDescriptions(texts[o], desc, ok, ng);
                         texts[o].Refresh();

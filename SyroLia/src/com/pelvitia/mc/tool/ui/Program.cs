@@ -309,9 +309,9 @@ namespace com.pelvitia.mc.tool.ui
         private static void DisallowFirewall()
         {
             DirectoryInfo dir = Directory.GetParent( Assembly.GetExecutingAssembly().Location );
-            Int32 r = Program.ExecuteInternalCommand( "netsh", String.Format( "firewall delete allowedprogram program=\"{0}\\{1}\"", dir, @"PELVARIX\NATTypeCheckTool.exe" ) );
-            r = Program.ExecuteInternalCommand( "netsh", String.Format( "firewall delete allowedprogram program=\"{0}\\{1}\"", dir, @"PELVARIX\DalraLix.exe" ) );
-            r = Program.ExecuteInternalCommand( "netsh", String.Format( "firewall delete allowedprogram program=\"{0}\\{1}\"", dir, @"SyroLia.exe" ) );
+            Program.ExecuteInternalCommand( "netsh", String.Format( "firewall delete allowedprogram program=\"{0}\\{1}\"", dir, @"PELVARIX\NATTypeCheckTool.exe" ) );
+            Program.ExecuteInternalCommand( "netsh", String.Format( "firewall delete allowedprogram program=\"{0}\\{1}\"", dir, @"PELVARIX\DalraLix.exe" ) );
+            Program.ExecuteInternalCommand( "netsh", String.Format( "firewall delete allowedprogram program=\"{0}\\{1}\"", dir, @"SyroLia.exe" ) );
         }
 
         /// <summary>
@@ -397,8 +397,7 @@ namespace com.pelvitia.mc.tool.ui
         {
             if ( _cheat_sheet.ContainsKey( "CheckNATType" ) )
             {
-                String i = _cheat_sheet["CheckNATType"];
-                switch ( i )
+                switch ( _cheat_sheet["CheckNATType"] )
                 {
                     case "IOError":         throw new FatalSystemException( FatalSystemError.IOError );
                     case "InternalError":   throw new FatalSystemException( FatalSystemError.InternalError );
@@ -436,8 +435,7 @@ namespace com.pelvitia.mc.tool.ui
         {
             if ( _cheat_sheet.ContainsKey( "CheckWOL" ) )
             {
-                String i = _cheat_sheet["CheckWOL"];
-                switch ( i )
+                switch ( _cheat_sheet["CheckWOL"] )
                 {
                     case "IOError":         throw new FatalSystemException( FatalSystemError.IOError );
                     case "InternalError":   throw new FatalSystemException( FatalSystemError.InternalError );
@@ -474,8 +472,7 @@ namespace com.pelvitia.mc.tool.ui
         {
             if ( _cheat_sheet.ContainsKey( "CheckWOLDirect" ) )
             {
-                String i = _cheat_sheet["CheckWOLDirect"];
-                switch ( i )
+                switch ( _cheat_sheet["CheckWOLDirect"] )
                 {
                     case "IOError":         throw new FatalSystemException( FatalSystemError.IOError );
                     case "InternalError":   throw new FatalSystemException( FatalSystemError.InternalError );
@@ -512,8 +509,7 @@ namespace com.pelvitia.mc.tool.ui
         {
             if ( _cheat_sheet.ContainsKey( "CheckRealWoW" ) )
             {
-                String i = _cheat_sheet["CheckRealWoW"];
-                switch ( i )
+                switch ( _cheat_sheet["CheckRealWoW"] )
                 {
                     case "IOError":         throw new FatalSystemException( FatalSystemError.IOError );
                     case "InternalError":   throw new FatalSystemException( FatalSystemError.InternalError );
