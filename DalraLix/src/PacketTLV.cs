@@ -50,8 +50,7 @@ namespace DalraLix
         {
             for (int i=0; i<values.Length; i++)
             {
-                string v2 = values[i];
-                if (v == v2)
+                if (v == values[i])
                 {
                     return (PKT_TYPE)i;
                 }

@@ -16,7 +16,7 @@ namespace DalraLix {
     class RealWoWClient {
         public  const string RealWoWHostName = "wol-relay.example";
         public const ushort RealWoWHostPort = 9003;
-        private const ushort RealWoWClienttPort = 50003;
+        private const ushort RealWoWClientPort = 50003;
 
         private const int RealWoWSndCnt = 3;
         private const int RealWoWRcvTimeout = 1000;
@@ -351,9 +351,9 @@ namespace DalraLix {
             }
 
             string srvname = Program.Setting.RealWoWHostName;
-            ushort srvpoert = Program.Setting.RealWoWHostPort;
+            ushort srvport = Program.Setting.RealWoWHostPort;
             // Registration and the driver below both use the configured host and port.
-            regKey = registServer(srvname, srvpoert, id);
+            regKey = registServer(srvname, srvport, id);
             if (regKey == null) {
                 Log("No regKey");
                 return false;
@@ -381,10 +381,9 @@ namespace DalraLix {
                 IPHostEntry srvhost = Dns.GetHostEntry(srvname);
                 // Only the first resolved address is used for the driver's server endpoint.
                 remoteIP = srvhost.AddressList[0].ToString();
-                ushort port = srvpoert;
-                Log("Server = {0}:{1}", remoteIP, port);
+                Log("Server = {0}:{1}", remoteIP, srvport);
 
-                RealWoWAPI.SOCKADDR_IN srv = RealWoWAPI.createSOCKADDR_IN(srvhost.AddressList[0], port);
+                RealWoWAPI.SOCKADDR_IN srv = RealWoWAPI.createSOCKADDR_IN(srvhost.AddressList[0], srvport);
 
                 string pcname = System.Net.Dns.GetHostName();
                 IPAddress myIPAdr = getPCIPv4Adr();
@@ -393,7 +392,7 @@ namespace DalraLix {
                     Log("NG PC: " + pcname);
                     throw new System.Exception();
                 }
-                RealWoWAPI.SOCKADDR_IN pc = RealWoWAPI.createSOCKADDR_IN(myIPAdr, RealWoWClienttPort);
+                RealWoWAPI.SOCKADDR_IN pc = RealWoWAPI.createSOCKADDR_IN(myIPAdr, RealWoWClientPort);
                 localIP = myIPAdr.ToString();
 
                 // Zero is passed as the alive mode; its meaning is defined by the driver.
@@ -477,26 +476,17 @@ namespace DalraLix {
             if (File.Exists("TeltaNix.txt")) {
                 try {
                     using (StreamReader sr = new StreamReader("TeltaNix.txt")) {
-                        string item = "";
-
-                        item = "CREATEDATE";
                         // ReadINFO is called in the file's field order with one reader, so the
                         // order of these reads must match the file.
-                        string createDate = Program.ReadINFO(sr, item);
+                        string createDate = Program.ReadINFO(sr, "CREATEDATE");
                         Log(createDate);
-                        item = "STATE";
-                        Log(Program.ReadINFO(sr, item));
-                        item = "RESETDATE";
-                        Log(Program.ReadINFO(sr, item));
-                        item = "GW-UDN";
-                        Log(Program.ReadINFO(sr, item));
-                        item = "PORT-FORWARD-ID";
-                        Log(Program.ReadINFO(sr, item));
-                        item = "REALWOW-ENABLE-IP";
-                        string enableipaddr = Program.ReadINFO(sr, item);
+                        Log(Program.ReadINFO(sr, "STATE"));
+                        Log(Program.ReadINFO(sr, "RESETDATE"));
+                        Log(Program.ReadINFO(sr, "GW-UDN"));
+                        Log(Program.ReadINFO(sr, "PORT-FORWARD-ID"));
+                        string enableipaddr = Program.ReadINFO(sr, "REALWOW-ENABLE-IP");
                         Log(enableipaddr);
-                        item = "REALWOW-REGIST-KEY";
-                        string regstkey = Program.ReadINFO(sr, item);
+                        string regstkey = Program.ReadINFO(sr, "REALWOW-REGIST-KEY");
                         Log(regstkey);
 
                         createTime = createDate;
@@ -585,14 +575,14 @@ namespace DalraLix {
         /// The fixed placeholder MAC, WAN address and port mark this entry as a RealWoW setup, not
         /// a port-forwarded one.
         /// </summary>
-        public bool WriteInfoFileRenriNia(string adpter, string type) {
+        public bool WriteInfoFileRenriNia(string adapter, string type) {
             StringBuilder sb = new StringBuilder();
 
             sb.AppendFormat("STATE:{0}\r\n", 1);
             sb.AppendFormat("MACADDR:{0}\r\n", MACADR_VALUE);
             sb.AppendFormat("WANIP:{0}\r\n", "0.0.0.0");
             sb.AppendFormat("PORTNUM:{0}\r\n", "0");
-            sb.AppendFormat("ADAPTER:{0}\r\n", adpter);
+            sb.AppendFormat("ADAPTER:{0}\r\n", adapter);
             sb.AppendFormat("TYPE:{0}", type);
 
             Program.WriteInfoFileAsLog(sb.ToString());
@@ -623,14 +613,13 @@ namespace DalraLix {
                         return false;
                     }
                     Regex realtek = new Regex("Realtek RealWoW Driver");
-                    string parsent = name;
-                    foreach (string lank1_key in regKey.GetSubKeyNames()) {
-                        Log("### NetworkProtocolRegistry = {0} ###", lank1_key);
-                        using (RegistryKey lank1_regKey = regKey.OpenSubKey(lank1_key)) {
+                    foreach (string subKeyName in regKey.GetSubKeyNames()) {
+                        Log("### NetworkProtocolRegistry = {0} ###", subKeyName);
+                        using (RegistryKey subKey = regKey.OpenSubKey(subKeyName)) {
                             // A subkey without Description gives null and is skipped.
-                            string desc = (string)lank1_regKey.GetValue("Description");
+                            string desc = (string)subKey.GetValue("Description");
                             if (desc != null && realtek.Match(desc).Success) {
-                                Log("Found - {0} \\ {1}", parsent, lank1_key);
+                                Log("Found - {0} \\ {1}", name, subKeyName);
                                 return true;
                             }
                         }
