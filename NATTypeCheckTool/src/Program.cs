@@ -251,7 +251,6 @@ namespace NATTypeCheckTool
                     Log("--------GetNetworkAdapter()");
 
                     Log("ADAPTER:{0}", ni.Name);
-                    string adaptdesc = ni.Description;
                     Log("ADAPTERDESC:{0}", ni.Description);
                     Log("TYPE:{0}", ni.NetworkInterfaceType);
                     if (ni.NetworkInterfaceType == NetworkInterfaceType.Ethernet) {

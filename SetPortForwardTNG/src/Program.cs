@@ -246,7 +246,7 @@ namespace SetPortForwardTNG
                 // The USN is matched only at its start for "uuid:" followed by hex digits and
                 // hyphens, so any "::urn:..." suffix is dropped. If the USN does not start that
                 // way, Match yields an empty string and that is what gets written to GW_UDN.txt.
-                string my_udn = reg.Match(router2.Usn.ToString()).Value.ToString().ToString();
+                string my_udn = reg.Match(router2.Usn.ToString()).Value;
                 Log("NATルータのUSNは {0}, UDNは {1} です.", router2.Usn.ToString(), my_udn);
                 
 
@@ -333,7 +333,7 @@ namespace SetPortForwardTNG
 
                 // NATルータのUSN / UUID を知る
                 Regex reg = new Regex(@"^(uuid:[-0-9a-fA-F]+)");
-                string my_udn = reg.Match(natrouter2.Usn.ToString()).Value.ToString().ToString();
+                string my_udn = reg.Match(natrouter2.Usn.ToString()).Value;
                 Log("NATルータのUSNは {0}, UDNは {1} です.", natrouter2.Usn.ToString(), my_udn);
                 
 

@@ -83,9 +83,9 @@ namespace getNetworkCategoryTNG
             // とりあえず一番目のネットワークカテゴリを返す
             foreach (var network in networks)
             {
-                var catetory = network.Category;
-                Log("NetworkCategory：" + catetory.ToString());
-                switch (catetory)
+                var current = network.Category;
+                Log("NetworkCategory：" + current.ToString());
+                switch (current)
                 {
                     case Microsoft.WindowsAPICodePack.Net.NetworkCategory.Private:
                         category = NetworkCategory.Private;
@@ -118,8 +118,7 @@ namespace getNetworkCategoryTNG
             // とりあえず一番目のネットワークを設定する
             foreach (var network in networks)
             {
-                var catetory = network.Category;
-                Log("NetworkCategory：" + catetory.ToString());
+                Log("NetworkCategory：" + network.Category.ToString());
                 // Names are matched case-sensitively; "private" returns false and leaves the
                 // network unchanged.
                 switch (category)
