@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NetworkCheckTests
 {
-    /// <summary>DalraLix's checks (J9-J11), run as SyroLia runs them, from a folder laid out as its own.</summary>
+    /// <summary>DalraLix's checks, run as SyroLia runs them, from a folder laid out as its own.</summary>
     public class DalraLixTests : InWorkFolder
     {
         public DalraLixTests()
@@ -129,7 +129,7 @@ namespace NetworkCheckTests
 
 namespace NetworkCheckTests
 {
-    /// <summary>RealWoW set-up and release (J12) through DalraLix, with the driver stand-in's own state.</summary>
+    /// <summary>RealWoW set-up and release through DalraLix, with the driver stand-in's own state.</summary>
     public class RealWoWSetUpTests : InWorkFolder
     {
         private const string MppfId = "5d0f3a9c2b7e4e61a8c4f09b3e2d7a15";   // stubs/registry

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NetworkCheckTests
 {
-    /// <summary>getNetworkCategory (J13) against the network list stand-in, with its own state.</summary>
+    /// <summary>getNetworkCategory against the network list stand-in, with its own state.</summary>
     public class GetNetworkCategoryTests : InWorkFolder
     {
         public GetNetworkCategoryTests()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NetworkCheckTests
 {
-    /// <summary>NATTypeCheckTool (J8), run from the working folder against the check server.</summary>
+    /// <summary>NATTypeCheckTool, run from the working folder against the check server.</summary>
     public class NATTypeCheckToolTests : InWorkFolder
     {
         private string[] RunTool()

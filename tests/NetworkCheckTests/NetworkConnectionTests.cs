@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NetworkCheckTests
 {
-    /// <summary>The library's NAT classification (J18, J19) against the check server.</summary>
+    /// <summary>The library's NAT classification against the check server.</summary>
     public class NetworkConnectionTests : InWorkFolder
     {
         [Fact]

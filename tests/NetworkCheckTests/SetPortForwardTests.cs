@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NetworkCheckTests
 {
-    /// <summary>SetPortForward (J14-J17) against the router stand-in, with its own router state.</summary>
+    /// <summary>SetPortForward against the router stand-in, with its own router state.</summary>
     public class SetPortForwardTests : InWorkFolder
     {
         private const string Udn = "uuid:0f6c1a2e-4b7d-4e0a-9c55-3d2f8a1b6e70";

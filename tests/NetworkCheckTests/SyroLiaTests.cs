@@ -10,7 +10,7 @@ using Xunit;
 namespace NetworkCheckTests
 {
     /// <summary>
-    /// SyroLia (J1-J5, J7): Program.Main runs on its own UI thread in the working folder, as the
+    /// SyroLia: Program.Main runs on its own UI thread in the working folder, as the
     /// user starts it; the tests read the window's controls and press its buttons.
     /// </summary>
     public class SyroLiaTests : InWorkFolder
