@@ -532,7 +532,7 @@ namespace DalraLix {
                 using (UdpClient udp = new UdpClient(ipAdr, port)) {
                     udp.Client.ReceiveTimeout = RealWoWRcvTimeout;
                     byte[] senddata = reg.UdpPacket;
-                    for (int i = 0; i < 3; i++) {
+                    for (int i = 0; i < RealWoWSndCnt; i++) {
                         udp.Send(senddata, senddata.Length);
                         byte[] rcvdata = null;
                         try {

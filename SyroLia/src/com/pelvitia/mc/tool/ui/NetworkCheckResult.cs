@@ -237,7 +237,7 @@ namespace com.pelvitia.mc.tool.ui
             var family = text.SelectionFont;
             // This builds a bold 9-point font from the current selection font's family and style.
             // The using block disposes it once the text has been written.
-            using (Font font = new Font(family.FontFamily, 9, family.Style | FontStyle.Bold))
+            using (Font font = new Font(family.FontFamily, EXPLANATION_SIZE, family.Style | FontStyle.Bold))
             {
                 text.SelectionFont = font;
                 text.SelectionColor = Color.Black;
@@ -255,7 +255,7 @@ namespace com.pelvitia.mc.tool.ui
             var message = FatalCheckErrorMessage[e];
 
             var family = text.SelectionFont;
-            using (Font font = new Font(family.FontFamily, 9, family.Style | FontStyle.Bold))
+            using (Font font = new Font(family.FontFamily, EXPLANATION_SIZE, family.Style | FontStyle.Bold))
             {
                 text.SelectionFont = font;
                 text.SelectionColor = Color.Black;
@@ -451,13 +451,13 @@ namespace com.pelvitia.mc.tool.ui
             text.LanguageOption = RichTextBoxLanguageOptions.UIFonts;
 
             var family = text.SelectionFont;
-            using (Font font = new Font(family.FontFamily, 9, family.Style | FontStyle.Bold))
+            using (Font font = new Font(family.FontFamily, EXPLANATION_SIZE, family.Style | FontStyle.Bold))
             {
                 text.SelectionFont = font;
                 text.SelectionColor = Color.Black;
                 text.SelectedText = check_desc + "\r\n";
             }
-            using (Font font = new Font(family.FontFamily, 8, family.Style | FontStyle.Regular))
+            using (Font font = new Font(family.FontFamily, RESULT_SIZE, family.Style | FontStyle.Regular))
             {
                 foreach (var ok_result_desc in ok_result_descs)
                 {
@@ -510,13 +510,13 @@ namespace com.pelvitia.mc.tool.ui
             text.LanguageOption = RichTextBoxLanguageOptions.UIFonts;
 
             var family = text.SelectionFont;
-            using (Font font = new Font(family.FontFamily, 9, family.Style | FontStyle.Bold))
+            using (Font font = new Font(family.FontFamily, EXPLANATION_SIZE, family.Style | FontStyle.Bold))
             {
                 text.SelectionFont = font;
                 text.SelectionColor = Color.Black;
                 text.SelectedText = check_desc + "\r\n";
             }
-            using (Font font = new Font(family.FontFamily, 8, family.Style | FontStyle.Regular))
+            using (Font font = new Font(family.FontFamily, RESULT_SIZE, family.Style | FontStyle.Regular))
             {
                 text.SelectionFont = font;
                 // Blue marks a passed check and red marks a failed one, matching the multi-line
